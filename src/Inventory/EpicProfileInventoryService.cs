@@ -96,7 +96,7 @@ namespace Systems.Online.Epic.Inventory
             lock (mPendingInventoryUpdates)
             {
                 mPendingInventoryUpdates.Add(update);
-                var request = new EpicGetProfileInventoryTask(Runner, mProfileInventory);
+                IRequest request = new EpicGetProfileInventoryTask(Runner, mProfileInventory);
                 request.StateChanged += HandleProfileInventoryRetrieved;
                 return request.Execute();
             }

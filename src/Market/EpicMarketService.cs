@@ -34,7 +34,7 @@ namespace Systems.Online.Epic.Market {
 
             public bool GetMarketCatalog()
             {
-                var request = new EpicGetMarketCatalogTask(Runner, AttributeDatabase);
+                IRequest request = new EpicGetMarketCatalogTask(Runner, AttributeDatabase);
                 // The handler removes itself once the request completes, so each call subscribes
                 // exactly once.
                 request.StateChanged += HandleMarketCatalogRetrieved;

@@ -108,7 +108,7 @@ namespace Systems.Online.Epic.Authentication.Tasks
 
         private void OnAuthLoginCallback(global::Epic.OnlineServices.Auth.LoginCallbackInfo callbackInfo)
         {
-            if (callbackInfo.ResultCode == Result.Success)
+            if (callbackInfo.ResultCode == global::Epic.OnlineServices.Result.Success)
             {
                 // The service stores the account ID before the connect step begins.
                 mOnLoginCallbackRetrieved(callbackInfo);
@@ -118,9 +118,9 @@ namespace Systems.Online.Epic.Authentication.Tasks
                 // success.
                 ConnectLogin(callbackInfo.LocalUserId);
             }
-            else if (callbackInfo.ResultCode == Result.InvalidAuth
-                || callbackInfo.ResultCode == Result.AuthExpired
-                || callbackInfo.ResultCode == Result.AuthInvalidRefreshToken)
+            else if (callbackInfo.ResultCode == global::Epic.OnlineServices.Result.InvalidAuth
+                || callbackInfo.ResultCode == global::Epic.OnlineServices.Result.AuthExpired
+                || callbackInfo.ResultCode == global::Epic.OnlineServices.Result.AuthInvalidRefreshToken)
             {
                 var credentials = new global::Epic.OnlineServices.Auth.Credentials();
                 credentials.Type = LoginCredentialType.AccountPortal;

@@ -70,7 +70,7 @@ namespace Systems.Online.Epic.Authentication.Tasks
             global::Epic.OnlineServices.Auth.Token userAuthToken = new global::Epic.OnlineServices.Auth.Token();
             // The connect login uses the access token of the account that is already signed in;
             // without one the task fails.
-            if (mRunner.Platform.GetAuthInterface().CopyUserAuthToken(copyUserAuthTokenOption, localUserId, out userAuthToken) == Result.Success)
+            if (mRunner.Platform.GetAuthInterface().CopyUserAuthToken(copyUserAuthTokenOption, localUserId, out userAuthToken) == global::Epic.OnlineServices.Result.Success)
             {
                 var credentials = new global::Epic.OnlineServices.Connect.Credentials();
                 credentials.Token = userAuthToken.AccessToken;
@@ -95,12 +95,12 @@ namespace Systems.Online.Epic.Authentication.Tasks
 
         private void OnConnectLoginCallback(global::Epic.OnlineServices.Connect.LoginCallbackInfo data)
         {
-            if (data.ResultCode == Result.Success)
+            if (data.ResultCode == global::Epic.OnlineServices.Result.Success)
             {
                 mOnConnectLoginCallbackRetrieved(data);
                 EpicState = eEpicState.ResultSuccess;
             }
-            else if (data.ResultCode == Result.InvalidUser)
+            else if (data.ResultCode == global::Epic.OnlineServices.Result.InvalidUser)
             {
                 var options = new CreateUserOptions()
                 {
@@ -119,7 +119,7 @@ namespace Systems.Online.Epic.Authentication.Tasks
 
         private void OnCreateUserCallback(global::Epic.OnlineServices.Connect.CreateUserCallbackInfo data)
         {
-            if (data.ResultCode == Result.Success)
+            if (data.ResultCode == global::Epic.OnlineServices.Result.Success)
             {
                 // Creating a user also counts as a finished connect login for the caller.
                 mOnCreateUserCallbackRetrieved(data);

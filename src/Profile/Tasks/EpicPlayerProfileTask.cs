@@ -66,7 +66,7 @@ namespace Systems.Online.Epic.Profile.Tasks
         private void onQueryUserInfoCallback(QueryUserInfoCallbackInfo callbackInfo)
         {
             // Only Success leads on to copying the user info.
-            if (callbackInfo.ResultCode == Result.Success)
+            if (callbackInfo.ResultCode == global::Epic.OnlineServices.Result.Success)
             {
                 CopyUserInfoOptions copyOptions = new CopyUserInfoOptions();
                 copyOptions.LocalUserId = callbackInfo.LocalUserId;
@@ -75,7 +75,7 @@ namespace Systems.Online.Epic.Profile.Tasks
                 UserInfoData userInfo = new UserInfoData();
 
                 Result result = mRunner.Platform.GetUserInfoInterface().CopyUserInfo(copyOptions, out userInfo);
-                if (result == Result.Success)
+                if (result == global::Epic.OnlineServices.Result.Success)
                 {
                     mProfile.DisplayName = userInfo.DisplayName;
                     EpicState = eEpicState.ResultSuccess;

@@ -101,7 +101,7 @@ namespace Systems.Online.Epic.Statistics.Tasks
 
         private void OnQueryStatsCompleteCallback(OnQueryStatsCompleteCallbackInfo data)
         {
-            if (data.ResultCode == Result.Success)
+            if (data.ResultCode == global::Epic.OnlineServices.Result.Success)
             {
                 EpicState = eEpicState.ResultSuccess;
             }

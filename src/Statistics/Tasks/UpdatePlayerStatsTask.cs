@@ -80,7 +80,7 @@ namespace Systems.Online.Epic.Statistics.Tasks
             };
 
             Stat stat;
-            if (mRunner.Platform.GetStatsInterface().CopyStatByName(copyStatOpt, out stat) != Result.Success)
+            if (mRunner.Platform.GetStatsInterface().CopyStatByName(copyStatOpt, out stat) != global::Epic.OnlineServices.Result.Success)
                 return false;
 
             oVal = stat.Value;
@@ -164,7 +164,7 @@ namespace Systems.Online.Epic.Statistics.Tasks
         /// </summary>
         private void OnIngestStatCompleteCallback(IngestStatCompleteCallbackInfo data)
         {
-            if (data.ResultCode == Result.Success)
+            if (data.ResultCode == global::Epic.OnlineServices.Result.Success)
             {
                 this.EpicState = eEpicState.ResultSuccess;
                 return;

@@ -178,7 +178,7 @@ namespace Systems.Online.Epic.Storage.Tasks
             {
                 switch (data.ResultCode)
                 {
-                    case Result.Success:
+                    case global::Epic.OnlineServices.Result.Success:
                         EpicState = eEpicState.ResultSuccess;
                         break;
                     default:

@@ -171,7 +171,7 @@ namespace Systems.Online.Epic.Storage.Tasks
             {
                 switch (data.ResultCode)
                 {
-                    case Result.Success:
+                    case global::Epic.OnlineServices.Result.Success:
                         // The result keeps the unaltered name, not the underscored one used for
                         // the transfer.
                         mTaskResult = new EpicStorageObject(mOriginalFileName, mOriginalFileName, mBuffer);

@@ -135,7 +135,7 @@ namespace Systems.Online.Epic.Storage.Tasks
 
         private void OnFileWriteComplete(EOSWriteFileCallbackInfo data)
         {
-            if (data.ResultCode != Result.Success)
+            if (data.ResultCode != global::Epic.OnlineServices.Result.Success)
             {
                 Log.Error(Log.Channel.Online, "[EOS] Write File Failed, Reason: {0}", Enum.GetName(typeof(Result), data.ResultCode));
                 if (mTaskError != null)
