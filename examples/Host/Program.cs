@@ -1,7 +1,57 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Carbon.Core;
+using Carbon.Online;
+
 namespace Host
 {
+    /// <summary>
+    /// The host's part: options from the command line ("--key=value"), then one command a job group.
+    /// </summary>
     public static class Program
     {
-        public static int Main(string[] args) { return 0; }
+        static readonly Dictionary<string, Action<string[]>> sCommands = new Dictionary<string, Action<string[]>>
+        {
+            ["signin"] = SignIn,
+        };
+
+        public static int Main(string[] args)
+        {
+            foreach (string option in args.Where(a => a.StartsWith("--")))
+            {
+                string[] pair = option.Substring(2).Split('=', 2);
+                GlobalOptions.Raw.Set(pair[0], pair.Length > 1 ? pair[1] : "true");
+            }
+            string[] words = args.Where(a => !a.StartsWith("--")).ToArray();
+            if (words.Length == 0 || !sCommands.ContainsKey(words[0]))
+            {
+                Console.WriteLine("usage: Host <" + string.Join("|", sCommands.Keys) + "> args... [--option=value ...]");
+                return 1;
+            }
+            sCommands[words[0]](words.Skip(1).ToArray());
+            return 0;
+        }
+
+        /// <summary>
+        /// signin NAME [--keep=SECONDS]: signs in, fetches the profile, and ticks on for a while
+        /// when asked, so that a connect login that expires is seen to log in again.
+        /// </summary>
+        static void SignIn(string[] args)
+        {
+            Player.RunAll(() =>
+            {
+                var player = new Player(args[0]);
+                Console.WriteLine($"provider: Ready={player.Services.Ready} Status={player.Services.Status}");
+                if (player.SignIn(GlobalOptions.Raw.GetBool("online.eosCredentialsTypeDeveloper", true)).Status == RequestStatus.Success)
+                {
+                    var profile = player.Run(player.Services.Profiles.GetPlayerProfile());
+                    Console.WriteLine($"profile: {profile.Status} display name={profile.Result.DisplayName}");
+                    player.Until(() => false, int.Parse(GlobalOptions.Raw.GetValue("keep", "0")));
+                }
+                player.Services.Shutdown();
+                Console.WriteLine($"shut down: Ready={player.Services.Ready}");
+            });
+        }
     }
 }

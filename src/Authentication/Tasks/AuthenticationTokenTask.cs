@@ -112,6 +112,7 @@ namespace Systems.Online.Epic.Authentication.Tasks
             {
                 // The service stores the account ID before the connect step begins.
                 mOnLoginCallbackRetrieved(callbackInfo);
+                mTaskResult = mAuthToken = new AuthToken { LocalUserID = callbackInfo.LocalUserId };
                 EpicState = eEpicState.PendingResult;
 
                 // Signing in alone doesn't finish the task; the connect login result decides
