@@ -1,21 +1,17 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Carbon.Core;
 using Carbon.Online;
 
 namespace Host
 {
     /// <summary>
-    /// The host's part: options from the command line ("--key=value"), then one command a job group.
+    /// The host's part: options from the command line ("--key=value"), then one command a job group,
+    /// run by the method of the same name.
     /// </summary>
-    public static class Program
+    public static partial class Program
     {
-        static readonly Dictionary<string, Action<string[]>> sCommands = new Dictionary<string, Action<string[]>>
-        {
-            ["signin"] = SignIn,
-        };
-
         public static int Main(string[] args)
         {
             foreach (string option in args.Where(a => a.StartsWith("--")))
@@ -24,12 +20,13 @@ namespace Host
                 GlobalOptions.Raw.Set(pair[0], pair.Length > 1 ? pair[1] : "true");
             }
             string[] words = args.Where(a => !a.StartsWith("--")).ToArray();
-            if (words.Length == 0 || !sCommands.ContainsKey(words[0]))
+            MethodInfo command = words.Length == 0 ? null : typeof(Program).GetMethod(words[0], BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.IgnoreCase);
+            if (command == null)
             {
-                Console.WriteLine("usage: Host <" + string.Join("|", sCommands.Keys) + "> args... [--option=value ...]");
+                Console.WriteLine("usage: Host <command> args... [--option=value ...]; see README.md");
                 return 1;
             }
-            sCommands[words[0]](words.Skip(1).ToArray());
+            command.Invoke(null, new object[] { words.Skip(1).ToArray() });
             return 0;
         }
 
