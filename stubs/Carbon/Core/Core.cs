@@ -228,57 +228,18 @@ namespace Carbon.Core.Collections
 
 namespace Carbon.Core.Utility.Profiler
 {
-    // Adds up the time spent in each (category, name) sample scope.
+    // A plain stand-in for the engine's profiler: samples open and close, and nothing is recorded.
     public sealed class ScopeBasedProfiler<TCategory> where TCategory : struct, Enum
     {
-        readonly Dictionary<string, TimeSpan> mTotals = new Dictionary<string, TimeSpan>();
-
         public Sample StartSample(int category, string name, bool enabled)
         {
-            return new Sample(enabled ? this : null, Key((TCategory)Enum.ToObject(typeof(TCategory), category), name));
-        }
-
-        public TimeSpan GetTotal(TCategory category, string name)
-        {
-            lock (mTotals)
-            {
-                TimeSpan total;
-                return mTotals.TryGetValue(Key(category, name), out total) ? total : TimeSpan.Zero;
-            }
-        }
-
-        static string Key(TCategory category, string name)
-        {
-            return category + "/" + name;
-        }
-
-        void Add(string key, TimeSpan time)
-        {
-            lock (mTotals)
-            {
-                TimeSpan total;
-                mTotals.TryGetValue(key, out total);
-                mTotals[key] = total + time;
-            }
+            return default;
         }
 
         public readonly struct Sample : IDisposable
         {
-            readonly ScopeBasedProfiler<TCategory> mOwner;
-            readonly string mKey;
-            readonly long mStart;
-
-            internal Sample(ScopeBasedProfiler<TCategory> owner, string key)
-            {
-                mOwner = owner;
-                mKey = key;
-                mStart = Carbon.Core.HighPrecisionSplitTime.Now;
-            }
-
             public void Dispose()
             {
-                if (mOwner != null)
-                    mOwner.Add(mKey, Carbon.Core.HighPrecisionSplitTime.CalculateDelta(mStart, Carbon.Core.HighPrecisionSplitTime.Now));
             }
         }
     }
