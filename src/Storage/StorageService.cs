@@ -18,12 +18,12 @@ namespace Systems.Online.Epic.Storage
         }
 
         /// <summary>
-        /// playerId and fileDir are not forwarded; the task receives only the filename and the
-        /// authentication service.
+        /// playerId is not forwarded; the task receives the filename, the folder to write it to and
+        /// the authentication service.
         /// </summary>
         public IRequest<EmptyResponse> DownloadStorageObject(string playerId, string filename, string fileDir)
         {
-            return new DownloadRemoteFileTask(Runner, filename, this.mAuthenticationService);
+            return new DownloadRemoteFileTask(Runner, filename, fileDir, this.mAuthenticationService);
         }
 
         public IRequest<IStorageObject> GetStorageObject(string playerId, string filename)

@@ -21,18 +21,20 @@ namespace Systems.Online.Epic.Storage.Tasks
         private readonly EpicRunner mRunner;
         private readonly string mFileName;
         private readonly string mOriginalFileName;
+        private readonly string mFileDir;
         private byte[] mBuffer;
         private int mBufferIndx;
         private bool mIsReading;
         private const uint mMaxChunkSize = 4096;
         private PlayerDataStorage.PlayerDataStorageFileTransferRequest mFileTransferRequestHandler;
 
-        public DownloadRemoteFileTask(EpicRunner runner, string filename, Authentication.AuthenticationService authService) : base(null)
+        public DownloadRemoteFileTask(EpicRunner runner, string filename, string fileDir, Authentication.AuthenticationService authService) : base(null)
         {
             mAuthService = authService;
             mOriginalFileName = filename;
+            mFileDir = fileDir;
             // Spaces become underscores in the name sent to the service, so "My Save" is stored as
-            // "My_Save"; the unaltered name is kept separately.
+            // "My_Save"; the unaltered name is kept separately and names the file written to fileDir.
             mFileName = filename.Replace(' ', '_');
             mRunner = runner;
             mEpicStateHandler = OnEpicStateChanged;
@@ -179,6 +181,7 @@ namespace Systems.Online.Epic.Storage.Tasks
                 switch (data.ResultCode)
                 {
                     case global::Epic.OnlineServices.Result.Success:
+                        System.IO.File.WriteAllBytes(System.IO.Path.Combine(mFileDir, mOriginalFileName), mBuffer);
                         EpicState = eEpicState.ResultSuccess;
                         break;
                     default:
