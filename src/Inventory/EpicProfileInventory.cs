@@ -49,7 +49,7 @@ namespace Systems.Online.Epic.Inventory
                 // Catalog IDs are mapped to attribute IDs through the market catalog before the
                 // lookup.
                 var marketItem = mMarketService.Catalog.GetItem(uniqueID);
-
+                if (marketItem == null) return null;
                 mProfileItems.TryGetValue(marketItem.AttributeID, out var result);
 
                 return result;

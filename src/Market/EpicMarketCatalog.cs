@@ -110,7 +110,7 @@ namespace Systems.Online.Epic.Market
             {
                 // Every specific culture is scanned on each call. Several regions can share one
                 // currency, e.g. EUR.
-                System.Globalization.RegionInfo regionInfo = new System.Globalization.RegionInfo(cultureInfo.LCID);
+                System.Globalization.RegionInfo regionInfo = new System.Globalization.RegionInfo(cultureInfo.Name);
 
                 if (regionInfo.ISOCurrencySymbol == currencyCode)
                 {
