@@ -355,8 +355,8 @@ namespace Systems.Online.Epic.MatchMaking
                 return;
             }
 
-            mLobbyBeacon.UpdateLocalLobbyData();
             var networkId = mLobbyBeacon.HostPlayerID;
+            mLobbyBeacon.UpdateLocalLobbyData();
 
             if (networkId != mLobbyBeacon.HostPlayerID)
             {

@@ -39,7 +39,7 @@ namespace Systems.Online.Epic.MatchMaking
 
         public IAutomatchLobby AutomatchLobby
         {
-            get { return null; }
+            get { return mAutomatchLobby; }
         }
 
         public MatchMakingService(EpicRunner runner, EpicProfileService profileService, AuthenticationService authenticationService) : base(runner, "matchmaking")
@@ -286,7 +286,7 @@ namespace Systems.Online.Epic.MatchMaking
 
         public bool IsInGamePlay()
         {
-            return false;
+            return mInGameplay;
         }
 
         #region 与用户交互接口：邀请， 使用Steam覆盖层

@@ -137,6 +137,7 @@ namespace Systems.Online.Epic.Network
 
         public void RemovePlayer(string productId)
         {
+            mPlayerDatas.Remove(productId);
         }
 
         /// <summary>

@@ -88,8 +88,7 @@ namespace Systems.Online.Epic.MatchMaking.Tasks
                 if (!mLobbyBeacon.CheckLobbyJoinable())
                 {
                     mTaskResult = null;
-                    // No mTaskError is set here. This relies on the base task treating ResultError
-                    // as a failure on its own.
+                    mTaskError = EpicError.FailedErr;
                     EpicState = eEpicState.ResultError;
                     mLobbySession.Leave();
                     return;

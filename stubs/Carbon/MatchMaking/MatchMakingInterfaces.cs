@@ -175,5 +175,6 @@ namespace Carbon.Online.MatchMaking
         IRequest<IPlayerProfile> AuthenticatePlayer(string lobbyId, string token);
         IRequest<EmptyResponse> RemovePlayer(string lobbyId, string playerId);
         IRequest<EmptyResponse> ChangeLobbyHost(string lobbyId, NetworkPlayerID newHostId, bool leaveLobby);
+        IRequest<ILobbySession> CreateLobby(ILobbyBeacon beacon);
     }
 }

@@ -1,0 +1,305 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Carbon.Attributes;
+using Carbon.Core;
+using Carbon.Network;
+using Carbon.Online;
+using Carbon.Online.MatchMaking;
+using Host;
+using Systems.Online.Epic.MatchMaking;
+using Xunit;
+
+namespace Systems.Online.Epic.Tests
+{
+    public class LobbyTests
+    {
+        const int kBuild = 71;
+
+        // Steps shared by the two player threads: each waits, ticking, until the other reaches one.
+        sealed class Steps
+        {
+            int mStep;
+            public string LobbyId;
+            public ILobbyBeacon Listed;
+            public void Reach(int step) { Volatile.Write(ref mStep, step); }
+            public void Wait(Player player, int step) { Assert.True(player.Until(() => Volatile.Read(ref mStep) >= step, 10), $"{player.Name} waits for step {step}"); }
+            public void Sleep(int step) { Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref mStep) >= step, 10000)); }
+        }
+
+        static HostBeacon Beacon(string name, string playlist)
+        {
+            var beacon = new HostBeacon { Name = name, HostPlayerName = name, Build = kBuild, Playlist = playlist, SlotsMaximum = 4 };
+            beacon.Values["mode"] = "duel";
+            return beacon;
+        }
+
+        static ILobbySession Create(Player host, HostBeacon beacon)
+        {
+            host.SignIn();
+            host.Run(host.Services.Profiles.GetPlayerProfile());
+            LobbyChatMessage.Register(host);
+            var request = host.Run(host.Services.MatchMakingHost.CreateLobby(beacon));
+            Assert.Equal(RequestStatus.Success, request.Status);
+            request.Result.Create(beacon.SlotsMaximum, false);
+            return request.Result;
+        }
+
+        static IEnumerable<ILobbyBeacon> List(Player player, string playlist, int build = kBuild)
+        {
+            var request = player.Run(player.Services.MatchMaking.ListLobbies(build, playlist, null, 0, 10));
+            Assert.Equal(RequestStatus.Success, request.Status);
+            return request.Result;
+        }
+
+        // Steps 1 to 4: the host creates a lobby, the guest lists and joins it, each sees the other
+        // join; then each side goes on with its script (host first) at step 1.
+        static void InLobby(string prefix, Action<Player, ILobbySession, Steps> host, Action<Player, ILobbySession, Steps> guest)
+        {
+            var steps = new Steps();
+            string playlist = prefix + "-playlist";
+            Player.RunAll(() =>
+            {
+                var player = new Player(prefix + "-host");
+                ILobbySession session = Create(player, Beacon(prefix + "-host", playlist));
+                var joined = new List<string>();
+                session.OnPlayerJoin += id => joined.Add(id.GetDisplayName());
+                steps.LobbyId = session.Id;
+                steps.Reach(1);
+                steps.Wait(player, 2);
+                Assert.True(player.Until(() => joined.Contains(prefix + "-guest")));
+                Assert.Equal(new[] { prefix + "-guest", prefix + "-host" }, session.Members.Select(m => m.DisplayName).OrderBy(n => n));
+                host(player, session, steps);
+                player.Services.Shutdown();
+            }, () =>
+            {
+                var player = new Player(prefix + "-guest");
+                player.SignIn();
+                player.Run(player.Services.Profiles.GetPlayerProfile());
+                LobbyChatMessage.Register(player);
+                steps.Wait(player, 1);
+                ILobbyBeacon listed = List(player, playlist).Single(b => b.Id == steps.LobbyId);
+                var request = player.Run(player.Services.MatchMaking.JoinLobby(listed));
+                Assert.Equal(RequestStatus.Success, request.Status);
+                ILobbySession session = request.Result;
+                var joined = new List<string>();
+                session.OnPlayerJoin += id => joined.Add(id.GetDisplayName());
+                Assert.True(session.Join());
+                Assert.True(player.Until(() => joined.Contains(prefix + "-host")));
+                Assert.Equal(new[] { prefix + "-guest", prefix + "-host" }, session.Members.Select(m => m.DisplayName).OrderBy(n => n));
+                Assert.False(session.IsHost);
+                steps.Reach(2);
+                guest(player, session, steps);
+                player.Services.Shutdown();
+            });
+        }
+
+        [Fact]
+        public void HostCreatesAndTheGuestListsAndJoins()
+        {
+            InLobby("lobby-create", (host, session, steps) =>
+            {
+                Assert.True(session.IsHost);
+                Assert.Equal("lobby-create-host", session.Name);
+                Assert.Equal(2, session.MemberIDs.Count);
+                steps.Wait(host, 3);
+            }, (guest, session, steps) =>
+            {
+                ILobbyBeacon listed = List(guest, "lobby-create-playlist").Single(b => b.Id == steps.LobbyId);
+                Assert.Equal(("lobby-create-host", "lobby-create-host", 2, 4), (listed.Name, listed.HostPlayerName, listed.SlotsActive, listed.SlotsMaximum));
+                Assert.Contains(new KeyValuePair<string, string>("mode", "duel"), listed.KeyValues);
+                Assert.Equal(steps.LobbyId, session.Id);
+                Assert.Equal(2, session.MemberIDs.Count);
+                steps.Reach(3);
+            });
+        }
+
+        [Fact]
+        public void GroupMessageReachesTheGuest()
+        {
+            InLobby("lobby-message", (host, session, steps) =>
+            {
+                session.Send(new LobbyChatMessage { Text = "hello" });
+                steps.Wait(host, 3);
+            }, (guest, session, steps) =>
+            {
+                string text = null;
+                NetworkPlayerID sender = null;
+                session.OnPlayerMessage += (id, message) => { sender = id; text = (message as LobbyChatMessage)?.Text; };
+                Assert.True(guest.Until(() => text != null, 10));
+                Assert.Equal("hello", text);
+                Assert.Equal("lobby-message-host", sender.GetDisplayName());
+                steps.Reach(3);
+            });
+        }
+
+        [Fact]
+        public void NotJoinableHidesTheLobbyAndJoinableShowsItAgain()
+        {
+            InLobby("lobby-advertise", (host, session, steps) =>
+            {
+                var beacon = Beacon("lobby-advertise-host", "lobby-advertise-playlist");
+                for (int step = 3; step <= 5; step += 2)
+                {
+                    beacon.JoinState = step == 3 ? LobbyJoinableState.NotJoinable : LobbyJoinableState.Joinable;
+                    var request = host.Run(host.Services.MatchMakingHost.AdvertiseLobby(session.Id, beacon));
+                    Assert.Equal((RequestStatus.Success, beacon.JoinState), (request.Status, request.Result.JoinState));
+                    Assert.Same(session, request.Result);
+                    steps.Reach(step);
+                    steps.Wait(host, step + 1);
+                }
+            }, (guest, session, steps) =>
+            {
+                for (int step = 3; step <= 5; step += 2)
+                {
+                    steps.Wait(guest, step);
+                    Assert.Equal(step == 3 ? 0 : 1, List(guest, "lobby-advertise-playlist").Count(b => b.Id == steps.LobbyId));
+                    steps.Reach(step + 1);
+                }
+            });
+        }
+
+        [Fact]
+        public void ChangeLobbyHostMakesTheGuestHostOnBothSidesEvenAfterALobbyUpdate()
+        {
+            NetworkPlayerID guestId = null;
+            InLobby("lobby-migrate", (host, session, steps) =>
+            {
+                var seen = new List<NetworkPlayerID>();
+                session.OnHostMigrated += (group, from, to) => seen.Add(to);
+                steps.Wait(host, 3);
+                // The guest is not ticking: the lobby update below reaches it before the promotion.
+                session.SetMetaData("round", "2");
+                var request = host.Run(host.Services.MatchMakingHost.ChangeLobbyHost(session.Id, guestId, false));
+                Assert.Equal(RequestStatus.Success, request.Status);
+                Assert.True(host.Until(() => seen.Count > 0 && !session.IsHost, 10));
+                Assert.Equal(guestId, seen.Single());
+                Assert.Equal(guestId, session.HostPlayerID);
+                steps.Reach(4);
+                steps.Wait(host, 5);
+            }, (guest, session, steps) =>
+            {
+                var seen = new List<NetworkPlayerID>();
+                session.OnHostMigrated += (group, from, to) => seen.Add(to);
+                guestId = NetworkPlayerIDManager.Instance.LocalPlayerID;
+                steps.Reach(3);
+                steps.Sleep(4);
+                Assert.True(guest.Until(() => seen.Count > 0 && session.IsHost, 10));
+                Assert.Equal(guestId, seen.Single());
+                steps.Reach(5);
+            });
+        }
+
+        [Fact]
+        public void GuestLeaveIsSeenAndAdvertiseWithoutBeaconLeavesTheLobby()
+        {
+            InLobby("lobby-leave", (host, session, steps) =>
+            {
+                NetworkPlayerID left = null;
+                session.OnPlayerLeave += id => left = id;
+                steps.Wait(host, 3);
+                Assert.True(host.Until(() => left != null, 10));
+                Assert.Equal("<INVALID>", left.GetDisplayName());
+                Assert.Single(session.MemberIDs);
+                var request = host.Run(host.Services.MatchMakingHost.AdvertiseLobby(steps.LobbyId, null));
+                Assert.Equal((RequestStatus.Success, null), (request.Status, request.Result));
+                Assert.Null(host.Services.MatchMaking.LeaveLobby(steps.LobbyId));
+                Assert.Empty(List(host, "lobby-leave-playlist"));
+            }, (guest, session, steps) =>
+            {
+                var request = guest.Run(guest.Services.MatchMaking.LeaveLobby(steps.LobbyId));
+                Assert.Equal(RequestStatus.Success, request.Status);
+                Assert.Null(guest.Services.MatchMaking.LeaveLobby(steps.LobbyId));
+                steps.Reach(3);
+            });
+        }
+
+        [Fact]
+        public void ListingFiltersByBuildUnlessBuildIsZeroOrIncompatibleBuildsAreAllowed()
+        {
+            Player.RunAll(() =>
+            {
+                var host = new Player("lobby-build");
+                ILobbySession session = Create(host, Beacon("lobby-build", "lobby-build-playlist"));
+                Func<int, int> found = build => List(host, "lobby-build-playlist", build).Count(b => b.Id == session.Id);
+                Assert.Equal((1, 0, 1), (found(kBuild), found(kBuild + 1), found(0)));
+                GlobalOptions.Raw.SetForThread("lan.allow_incompatible", "true");
+                Assert.Equal(1, found(kBuild + 1));
+                GlobalOptions.Raw.SetForThread("lan.allow_incompatible", "false");
+                host.Services.Shutdown();
+            });
+        }
+
+        [Fact]
+        public void JoiningALobbyClosedAfterListingFailsAndLeavesAgain()
+        {
+            var steps = new Steps();
+            Player.RunAll(() =>
+            {
+                var host = new Player("lobby-closed-host");
+                var session = (EpicGameLobby)Create(host, Beacon("lobby-closed-host", "lobby-closed-playlist"));
+                steps.LobbyId = session.Id;
+                steps.Reach(1);
+                steps.Wait(host, 2);
+                session.IsClosed = true;
+                steps.Reach(3);
+                steps.Wait(host, 4);
+                var helper = ((MatchMakingService)host.Services.MatchMaking).MatchMakingHelper;
+                Assert.True(host.Until(() => helper.GetMemberCount(session.LobbyID) == 1, 10));
+                Assert.Empty(List(host, "lobby-closed-playlist"));
+                steps.Reach(5);
+                host.Services.Shutdown();
+            }, () =>
+            {
+                var guest = new Player("lobby-closed-guest");
+                guest.SignIn();
+                steps.Wait(guest, 1);
+                ILobbyBeacon listed = List(guest, "lobby-closed-playlist").Single(b => b.Id == steps.LobbyId);
+                steps.Reach(2);
+                steps.Wait(guest, 3);
+                var request = guest.Run(guest.Services.MatchMaking.JoinLobby(listed));
+                Assert.Equal((RequestStatus.Failed, null), (request.Status, request.Result));
+                Assert.Null(guest.Services.MatchMaking.LeaveLobby(steps.LobbyId));
+                steps.Reach(4);
+                steps.Wait(guest, 5);
+                guest.Services.Shutdown();
+            });
+        }
+
+        [Fact]
+        public void OnlyTheHostChangesLobbySettings()
+        {
+            InLobby("lobby-rules", (host, session, steps) =>
+            {
+                steps.Wait(host, 3);
+                session.SetMapID(new Suid(42));
+                session.AutomatchState = AutomatchState.Searching;
+                Assert.Equal((new Suid(42), AutomatchState.Searching), (session.SelectedMapID, session.AutomatchState));
+                steps.Reach(4);
+                steps.Wait(host, 5);
+            }, (guest, session, steps) =>
+            {
+                session.SetMapID(new Suid(7));
+                session.AutomatchState = AutomatchState.MatchFound;
+                Assert.Equal((Suid.Empty, AutomatchState.Idle), (session.SelectedMapID, session.AutomatchState));
+                steps.Reach(3);
+                steps.Wait(guest, 4);
+                Assert.True(guest.Until(() => session.SelectedMapID == new Suid(42) && session.AutomatchState == AutomatchState.Searching, 10));
+                steps.Reach(5);
+            });
+        }
+
+        [Fact]
+        public void GameplayFlagIsKeptAndUnknownLobbiesCannotBeLeft()
+        {
+            var player = new Player("lobby-flags");
+            Assert.Null(player.Services.MatchMaking.LeaveLobby("no-such-lobby"));
+            player.Services.MatchMaking.SetInGameplay(true);
+            Assert.True(player.Services.MatchMaking.IsInGamePlay());
+            player.Services.MatchMaking.SetInGameplay(false);
+            Assert.False(player.Services.MatchMaking.IsInGamePlay());
+            player.Services.Shutdown();
+        }
+    }
+}
