@@ -41,13 +41,19 @@ public sealed class StatsInterface
         mPlatform.Post(() => completionDelegate?.Invoke(info));
     }
 
-    // Fills this platform's cache, when the callback runs, with the target's stats as they were at the call.
+    // Fills this platform's cache, when the callback runs, with the target's stats as they were at the call;
+    // InvalidUser when the local user is not logged in on this platform (or has since logged in on another).
     public void QueryStats(QueryStatsOptions options, object clientData, OnQueryStatsCompleteCallback completionDelegate)
     {
         string target = OnlineService.Id(options.TargetUserId);
         Dictionary<string, int> snapshot = null;
-        lock (S.Lock) { snapshot = target == null ? null : new Dictionary<string, int>(Stats(target), StringComparer.OrdinalIgnoreCase); }
-        var info = new OnQueryStatsCompleteCallbackInfo { ResultCode = target != null ? Result.Success : Result.InvalidParameters, LocalUserId = options.LocalUserId, TargetUserId = options.TargetUserId };
+        bool here;
+        lock (S.Lock)
+        {
+            here = S.Sessions.GetValueOrDefault(OnlineService.Id(options.LocalUserId) ?? "") == mPlatform;
+            snapshot = target == null || !here ? null : new Dictionary<string, int>(Stats(target), StringComparer.OrdinalIgnoreCase);
+        }
+        var info = new OnQueryStatsCompleteCallbackInfo { ResultCode = target == null ? Result.InvalidParameters : here ? Result.Success : Result.InvalidUser, LocalUserId = options.LocalUserId, TargetUserId = options.TargetUserId };
         mPlatform.Post(() =>
         {
             if (snapshot != null) { lock (mCache) { mCache[target] = snapshot; } }

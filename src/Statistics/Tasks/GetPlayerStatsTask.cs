@@ -107,7 +107,7 @@ namespace Systems.Online.Epic.Statistics.Tasks
             }
             else
             {
-                EpicState = eEpicState.ResultError;
+                OnError((int)data.ResultCode);
             }
         }
 
