@@ -88,6 +88,7 @@ namespace Carbon.Network
         protected NetworkMessageFactory mMessageFactory;
         protected TransportLayerBase mTransportLayer;
         protected IDebugPlayerPing mDebugPlayerPing;
+        public IDebugPlayerPing DebugPlayerPing => mDebugPlayerPing;
 
         readonly HashSet<NetworkPlayerID> mOpen = new HashSet<NetworkPlayerID>();
         readonly Dictionary<NetworkPlayerID, KeyValuePair<NetworkPlayerID, ConnectionState>[]> mViews = new Dictionary<NetworkPlayerID, KeyValuePair<NetworkPlayerID, ConnectionState>[]>();

@@ -1,0 +1,166 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Carbon.Core.IO.Streams;
+using Carbon.Network;
+using Epic.OnlineServices.P2P;
+using Host;
+using Xunit;
+
+namespace Systems.Online.Epic.Tests
+{
+    public class P2PTests
+    {
+        // A message that is not a session message.
+        sealed class RawMessage : Message
+        {
+            public const MessageType Type = (MessageType)111;
+            public override MessageType UniqueType => Type;
+            public override void Write(BinaryStreamWriter writer) { }
+            public override void Read(BinaryStreamReader reader) { }
+        }
+
+        sealed class Steps
+        {
+            int mStep;
+            public void Reach(int step) { Volatile.Write(ref mStep, step); }
+            public void Wait(Player player, int step) { Assert.True(player.Until(() => Volatile.Read(ref mStep) >= step, 10), $"{player.Name} waits for step {step}"); }
+        }
+
+        // A and B meet in a lobby of their own, then each runs its script with the other's id.
+        static void Pair(string prefix, Action<Player, NetworkPlayerID, Steps> a, Action<Player, NetworkPlayerID, Steps> b)
+        {
+            var meeting = new P2PMeeting(prefix);
+            var steps = new Steps();
+            Action<string, bool, Action<Player, NetworkPlayerID, Steps>> run = (name, host, script) =>
+            {
+                var player = new Player(name);
+                NetworkPlayerID other = meeting.Meet(player, host);
+                P2PTextMessage.Register(player);
+                script(player, other, steps);
+                player.Services.Shutdown();
+            };
+            Player.RunAll(() => run(prefix + "-a", true, a), () => run(prefix + "-b", false, b));
+        }
+
+        static List<string> Receive(Player player, List<string> senders = null)
+        {
+            var texts = new List<string>();
+            player.Services.Networking.SessionManager.OnMessageReceived += (id, m) => { texts.Add(((P2PTextMessage)m).Text); senders?.Add(id.GetDisplayName()); };
+            return texts;
+        }
+
+        [Fact]
+        public void MessageFromAReachesBWithTheSendersName()
+        {
+            Pair("p2p-msg", (a, b, steps) =>
+            {
+                ISessionConnectionManager session = a.Services.Networking.SessionManager;
+                var opened = new List<NetworkPlayerID>();
+                session.OnConnectionOpened += opened.Add;
+                steps.Wait(a, 1);
+                session.OpenConnection(b);
+                Assert.Contains(b, opened);
+                Assert.True(session.SendMessage(b, new P2PTextMessage { Text = "hello" }));
+                steps.Wait(a, 2);
+            }, (b, a, steps) =>
+            {
+                var senders = new List<string>();
+                var texts = Receive(b, senders);
+                steps.Reach(1);
+                Assert.True(b.Until(() => texts.Count > 0, 10));
+                Assert.Equal(new[] { "hello" }, texts);
+                Assert.Equal(new[] { "p2p-msg-a" }, senders);
+                steps.Reach(2);
+            });
+        }
+
+        [Fact]
+        public void MessagesLargerThanOnePacketArePutBackTogether()
+        {
+            // Each message is its text plus 8 bytes (type, string length, transport length): one
+            // full packet, one byte over, two full packets and one byte over, and several packets.
+            var sent = new[] { 1162, 1163, 2333, 4000 }.Select(n => string.Concat(Enumerable.Range(0, n).Select(i => (char)('a' + i % 26)))).ToList();
+            Pair("p2p-split", (a, b, steps) =>
+            {
+                steps.Wait(a, 1);
+                a.Services.Networking.SessionManager.OpenConnection(b);
+                foreach (string text in sent)
+                    Assert.True(a.Services.Networking.SessionManager.SendMessage(b, new P2PTextMessage { Text = text }));
+                steps.Wait(a, 2);
+            }, (b, a, steps) =>
+            {
+                var texts = Receive(b);
+                steps.Reach(1);
+                Assert.True(b.Until(() => texts.Count == sent.Count, 10));
+                Assert.Equal(sent, texts);
+                steps.Reach(2);
+            });
+        }
+
+        [Fact]
+        public void ConnectionChecksFollowTheConnectionsAndDisconnectClosesBothSides()
+        {
+            Pair("p2p-conn", (a, b, steps) =>
+            {
+                ISessionConnectionManager session = a.Services.Networking.SessionManager;
+                ConnectionManagerBase conn = a.Services.Networking.ConnectionManager;
+                var players = new List<NetworkPlayerID> { conn.LocalPlayerID, b };
+                session.OpenConnection(b);
+                steps.Wait(a, 1);
+                Assert.True(a.Until(() => conn.IsConnectedToPlayers(players), 10));
+                Assert.False(conn.IsDisconnectedFromAllPlayers(players));
+
+                var closed = new List<NetworkPlayerID>();
+                session.OnConnectionClosed += closed.Add;
+                session.DisconnectFromPlayer(b);
+                Assert.Contains(b, closed);
+                Assert.False(session.IsConnected(b));
+                Assert.False(conn.IsConnectedToPlayers(players));
+                // Matchmaking stays connected, so the session never counts as cut off from everyone.
+                Assert.False(conn.IsDisconnectedFromAllPlayers(players));
+                steps.Reach(2);
+                steps.Wait(a, 3);
+            }, (b, a, steps) =>
+            {
+                ConnectionManagerBase conn = b.Services.Networking.ConnectionManager;
+                bool remoteClosed = false;
+                var notify = new AddNotifyPeerConnectionClosedOptions { SocketId = new SocketId { SocketName = "EOSPIPE" } };
+                b.Services.Runner.Platform.GetP2PInterface().AddNotifyPeerConnectionClosed(notify, null, i => remoteClosed = true);
+                b.Services.Networking.SessionManager.OpenConnection(a);
+                Assert.True(b.Until(() => conn.IsConnectedToPlayers(new List<NetworkPlayerID> { conn.LocalPlayerID, a }), 10));
+                steps.Reach(1);
+                steps.Wait(b, 2);
+                Assert.True(b.Until(() => remoteClosed, 10));
+                steps.Reach(3);
+            });
+        }
+
+        [Fact]
+        public void MessageThatIsNotASessionMessageDoesNotReachOnMessageReceived()
+        {
+            Pair("p2p-raw", (a, b, steps) =>
+            {
+                a.Services.Networking.NetworkMessageFactory.Register(RawMessage.Type, () => new RawMessage());
+                steps.Wait(a, 1);
+                a.Services.Networking.SessionManager.OpenConnection(b);
+                Assert.True(a.Services.Networking.SessionManager.SendMessage(b, new RawMessage()));
+                Assert.True(a.Services.Networking.SessionManager.SendMessage(b, new P2PTextMessage { Text = "after" }));
+                steps.Wait(a, 2);
+            }, (b, a, steps) =>
+            {
+                b.Services.Networking.NetworkMessageFactory.Register(RawMessage.Type, () => new RawMessage());
+                var arrived = new List<Message>();
+                b.Services.Networking.ConnectionManager.NetworkConnectionMessageReceive += (id, m) => arrived.Add(m);
+                var received = new List<Message>();
+                b.Services.Networking.SessionManager.OnMessageReceived += (id, m) => received.Add(m);
+                steps.Reach(1);
+                Assert.True(b.Until(() => arrived.Count == 2, 10));
+                Assert.IsType<RawMessage>(arrived[0]);
+                Assert.IsType<P2PTextMessage>(Assert.Single(received));
+                steps.Reach(2);
+            });
+        }
+    }
+}
