@@ -3,10 +3,6 @@ using Epic.OnlineServices.Lobby;
 
 namespace Systems.Online.Epic.MatchMaking
 {
-        /// <summary>
-        /// Lobby event delegates, keyed by lobby ID as a string.
-        /// </summary>
-
-
-    
+        // The lobby event delegates, keyed by lobby ID as a string, are the engine's
+        // (Carbon.Online.MatchMaking): the ones declared here hid them from IAutomatchLobby.
 }
