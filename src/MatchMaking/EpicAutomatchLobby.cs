@@ -246,9 +246,9 @@ namespace Systems.Online.Epic.MatchMaking
                 {
                     foreach (var a in e.Members)
                     {
-                        // In casual matches a member also needs an MMR other than -1; in any match
+                        // In ranked matches a member also needs an MMR other than -1; in any match
                         // type an empty playlist means not initialised.
-                        if ((MatchType == MatchType.Casual && a.Value.MMR == -1) || string.IsNullOrEmpty(a.Value.Playlist))
+                        if ((MatchType == MatchType.Ranked && a.Value.MMR == -1) || string.IsNullOrEmpty(a.Value.Playlist))
                         {
                             return false;
                         }

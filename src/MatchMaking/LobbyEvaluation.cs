@@ -1,4 +1,3 @@
-using System;
 using Carbon.Online.MatchMaking;
 
 namespace Systems.Online.MatchMaking
@@ -23,7 +22,6 @@ namespace Systems.Online.MatchMaking
         public enum EvaluationResult
         {
             Success,
-            NoLobby,
             MatchTypeMismatch,
             AutomatchCompleted,
             NotOpen,
@@ -34,9 +32,9 @@ namespace Systems.Online.MatchMaking
 
         public IAutomatchLobby Lobby { get; }
 
-        public int PlayerCount => Lobby == null ? 0 : Lobby.SlotsActive;
+        public int PlayerCount => Lobby.SlotsActive;
 
-        // Smallest MMR gap seen to this lobby; int.MaxValue until the ratings are known.
+        // The MMR gap to this lobby, set by the search state; int.MaxValue until then.
         public int MinMMRDiff { get; set; } = int.MaxValue;
 
         public LobbyEvaluationInfo(IAutomatchLobby lobby)
@@ -52,11 +50,6 @@ namespace Systems.Online.MatchMaking
         public static EvaluationResult IsLobbyValid(LobbyEvaluationInfo info, LobbyEvaluationState state, uint playlistBitmask, IAutomatchLobby ours, int slots)
         {
             IAutomatchLobby lobby = info.Lobby;
-            if (lobby == null)
-            {
-                return EvaluationResult.NoLobby;
-            }
-
             if (lobby.MatchType != ours.MatchType)
             {
                 return EvaluationResult.MatchTypeMismatch;
@@ -89,7 +82,7 @@ namespace Systems.Online.MatchMaking
         }
 
         // Our team's MMR and the MMR of the other lobby's team (its most populated one); false when
-        // either is not known (-1). Records the gap in MinMMRDiff.
+        // either is not known (-1).
         public static bool GetMMRRatings(LobbyEvaluationInfo info, LobbyEvaluationState state, AutomatchTeamInfo ourTeam, ref int myTeamMMR, ref int otherTeamMMR)
         {
             AutomatchTeamInfo[] teams = info.Lobby?.TeamInfo;
@@ -114,7 +107,6 @@ namespace Systems.Online.MatchMaking
 
             myTeamMMR = ourTeam.MMR;
             otherTeamMMR = other.MMR;
-            info.MinMMRDiff = Math.Abs(myTeamMMR - otherTeamMMR);
             return true;
         }
 

@@ -35,10 +35,9 @@ namespace Systems.Online.Epic.MatchMaking
             string localPlayerUid = mMatchMakingHelper.GetStringFromProductUserId(mMatchMakingHelper.LocalUserId);
             mAutomatchLobby.TryGetPlayerTeamID(localPlayerUid, out int localPlayerTeamID);
 
+            mGameLobby.InitializeFromBeacon(mAutomatchLobby);
             if (mAutomatchLobby.IsHost)
             {
-                mGameLobby.InitializeFromBeacon(mAutomatchLobby);
-
                 mGameLobby.JoinState = LobbyJoinableState.Joinable;
                 // The host raises OnMatchFound before it sets the map and playlist, so handlers
                 // must not expect those values yet.
