@@ -17,15 +17,11 @@ namespace Systems.Online.Epic.Tests
     {
         const int kBuild = 71;
 
-        // Steps shared by the two player threads: each waits, ticking, until the other reaches one.
-        sealed class Steps
+        // Steps with the lobby the two players share; Sleep waits without ticking.
+        sealed class LobbySteps : Steps
         {
-            int mStep;
             public string LobbyId;
-            public ILobbyBeacon Listed;
-            public void Reach(int step) { Volatile.Write(ref mStep, step); }
-            public void Wait(Player player, int step) { Assert.True(player.Until(() => Volatile.Read(ref mStep) >= step, 10), $"{player.Name} waits for step {step}"); }
-            public void Sleep(int step) { Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref mStep) >= step, 10000)); }
+            public void Sleep(int step) { Assert.True(SpinWait.SpinUntil(() => Reached(step), 10000)); }
         }
 
         static HostBeacon Beacon(string name, string playlist)
@@ -39,7 +35,7 @@ namespace Systems.Online.Epic.Tests
         {
             host.SignIn();
             host.Run(host.Services.Profiles.GetPlayerProfile());
-            LobbyChatMessage.Register(host);
+            TextMessage.Register(host);
             var request = host.Run(host.Services.MatchMakingHost.CreateLobby(beacon));
             Assert.Equal(RequestStatus.Success, request.Status);
             request.Result.Create(beacon.SlotsMaximum, false);
@@ -55,9 +51,9 @@ namespace Systems.Online.Epic.Tests
 
         // Steps 1 to 4: the host creates a lobby, the guest lists and joins it, each sees the other
         // join; then each side goes on with its script (host first) at step 1.
-        static void InLobby(string prefix, Action<Player, ILobbySession, Steps> host, Action<Player, ILobbySession, Steps> guest)
+        static void InLobby(string prefix, Action<Player, ILobbySession, LobbySteps> host, Action<Player, ILobbySession, LobbySteps> guest)
         {
-            var steps = new Steps();
+            var steps = new LobbySteps();
             string playlist = prefix + "-playlist";
             Player.RunAll(() =>
             {
@@ -77,7 +73,7 @@ namespace Systems.Online.Epic.Tests
                 var player = new Player(prefix + "-guest");
                 player.SignIn();
                 player.Run(player.Services.Profiles.GetPlayerProfile());
-                LobbyChatMessage.Register(player);
+                TextMessage.Register(player);
                 steps.Wait(player, 1);
                 ILobbyBeacon listed = List(player, playlist).Single(b => b.Id == steps.LobbyId);
                 var request = player.Run(player.Services.MatchMaking.JoinLobby(listed));
@@ -120,13 +116,13 @@ namespace Systems.Online.Epic.Tests
         {
             InLobby("lobby-message", (host, session, steps) =>
             {
-                session.Send(new LobbyChatMessage { Text = "hello" });
+                session.Send(new TextMessage { Text = "hello" });
                 steps.Wait(host, 3);
             }, (guest, session, steps) =>
             {
                 string text = null;
                 NetworkPlayerID sender = null;
-                session.OnPlayerMessage += (id, message) => { sender = id; text = (message as LobbyChatMessage)?.Text; };
+                session.OnPlayerMessage += (id, message) => { sender = id; text = (message as TextMessage)?.Text; };
                 Assert.True(guest.Until(() => text != null, 10));
                 Assert.Equal("hello", text);
                 Assert.Equal("lobby-message-host", sender.GetDisplayName());
@@ -234,7 +230,7 @@ namespace Systems.Online.Epic.Tests
         [Fact]
         public void JoiningALobbyClosedAfterListingFailsAndLeavesAgain()
         {
-            var steps = new Steps();
+            var steps = new LobbySteps();
             Player.RunAll(() =>
             {
                 var host = new Player("lobby-closed-host");

@@ -21,13 +21,6 @@ namespace Systems.Online.Epic.Tests
             public override void Read(BinaryStreamReader reader) { }
         }
 
-        sealed class Steps
-        {
-            int mStep;
-            public void Reach(int step) { Volatile.Write(ref mStep, step); }
-            public void Wait(Player player, int step) { Assert.True(player.Until(() => Volatile.Read(ref mStep) >= step, 10), $"{player.Name} waits for step {step}"); }
-        }
-
         // A and B meet in a lobby of their own, then each runs its script with the other's id.
         static void Pair(string prefix, Action<Player, NetworkPlayerID, Steps> a, Action<Player, NetworkPlayerID, Steps> b)
         {
@@ -37,7 +30,7 @@ namespace Systems.Online.Epic.Tests
             {
                 var player = new Player(name);
                 NetworkPlayerID other = meeting.Meet(player, host);
-                P2PTextMessage.Register(player);
+                TextMessage.Register(player);
                 script(player, other, steps);
                 player.Services.Shutdown();
             };
@@ -47,7 +40,7 @@ namespace Systems.Online.Epic.Tests
         static List<string> Receive(Player player, List<string> senders = null)
         {
             var texts = new List<string>();
-            player.Services.Networking.SessionManager.OnMessageReceived += (id, m) => { texts.Add(((P2PTextMessage)m).Text); senders?.Add(id.GetDisplayName()); };
+            player.Services.Networking.SessionManager.OnMessageReceived += (id, m) => { texts.Add(((TextMessage)m).Text); senders?.Add(id.GetDisplayName()); };
             return texts;
         }
 
@@ -62,7 +55,7 @@ namespace Systems.Online.Epic.Tests
                 steps.Wait(a, 1);
                 session.OpenConnection(b);
                 Assert.Contains(b, opened);
-                Assert.True(session.SendMessage(b, new P2PTextMessage { Text = "hello" }));
+                Assert.True(session.SendMessage(b, new TextMessage { Text = "hello" }));
                 steps.Wait(a, 2);
             }, (b, a, steps) =>
             {
@@ -87,7 +80,7 @@ namespace Systems.Online.Epic.Tests
                 steps.Wait(a, 1);
                 a.Services.Networking.SessionManager.OpenConnection(b);
                 foreach (string text in sent)
-                    Assert.True(a.Services.Networking.SessionManager.SendMessage(b, new P2PTextMessage { Text = text }));
+                    Assert.True(a.Services.Networking.SessionManager.SendMessage(b, new TextMessage { Text = text }));
                 steps.Wait(a, 2);
             }, (b, a, steps) =>
             {
@@ -146,7 +139,7 @@ namespace Systems.Online.Epic.Tests
                 steps.Wait(a, 1);
                 a.Services.Networking.SessionManager.OpenConnection(b);
                 Assert.True(a.Services.Networking.SessionManager.SendMessage(b, new RawMessage()));
-                Assert.True(a.Services.Networking.SessionManager.SendMessage(b, new P2PTextMessage { Text = "after" }));
+                Assert.True(a.Services.Networking.SessionManager.SendMessage(b, new TextMessage { Text = "after" }));
                 steps.Wait(a, 2);
             }, (b, a, steps) =>
             {
@@ -158,7 +151,7 @@ namespace Systems.Online.Epic.Tests
                 steps.Reach(1);
                 Assert.True(b.Until(() => arrived.Count == 2, 10));
                 Assert.IsType<RawMessage>(arrived[0]);
-                Assert.IsType<P2PTextMessage>(Assert.Single(received));
+                Assert.IsType<TextMessage>(Assert.Single(received));
                 steps.Reach(2);
             });
         }

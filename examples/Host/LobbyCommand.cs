@@ -1,30 +1,12 @@
 using System;
 using System.Linq;
 using System.Threading;
-using Carbon.Core.IO.Streams;
 using Carbon.Network;
 using Carbon.Online;
 using Carbon.Online.MatchMaking;
 
 namespace Host
 {
-    /// <summary>
-    /// A session message of the host's own, sent to a lobby group.
-    /// </summary>
-    public sealed class LobbyChatMessage : SessionMessageBase
-    {
-        public const MessageType Type = (MessageType)100;
-        public string Text;
-        public override MessageType UniqueType => Type;
-        public override void Write(BinaryStreamWriter writer) { writer.WriteString(Text); }
-        public override void Read(BinaryStreamReader reader) { Text = reader.ReadString(); }
-
-        public static void Register(Player player)
-        {
-            player.Services.Networking.NetworkMessageFactory.Register(Type, () => new LobbyChatMessage());
-        }
-    }
-
     public static partial class Program
     {
         /// <summary>
@@ -35,11 +17,9 @@ namespace Host
         {
             const int build = 7;
             const string playlist = "lobby-demo";
-            int step = 0;
+            var steps = new Steps();
             string lobbyId = null;
             NetworkPlayerID guestId = null;
-            Action<Player, int> wait = (p, n) => { if (!p.Until(() => Volatile.Read(ref step) >= n, 10)) { throw new TimeoutException($"{p.Name} waited for step {n}"); } };
-            Action<int> reach = n => Volatile.Write(ref step, n);
             Func<Player, int> count = p => p.Run(p.Services.MatchMaking.ListLobbies(build, playlist, null, 0, 10)).Result.Count(b => b.Id == lobbyId);
 
             Player.RunAll(() =>
@@ -47,7 +27,7 @@ namespace Host
                 var host = new Player(args[0]);
                 host.SignIn();
                 Console.WriteLine($"{host.Name} profile: {host.Run(host.Services.Profiles.GetPlayerProfile()).Status}");
-                LobbyChatMessage.Register(host);
+                TextMessage.Register(host);
                 var beacon = new HostBeacon { Name = host.Name + "'s lobby", HostPlayerName = host.Name, Build = build, Playlist = playlist, SlotsMaximum = 4 };
                 beacon.Values["mode"] = "duel";
                 var created = host.Run(host.Services.MatchMakingHost.CreateLobby(beacon));
@@ -58,31 +38,31 @@ namespace Host
                 session.OnPlayerLeave += id => Console.WriteLine($"{host.Name} sees leave: {id}{(id == guestId ? " (the guest)" : "")}");
                 session.OnHostMigrated += (g, from, to) => Console.WriteLine($"{host.Name} sees host change to {to.GetDisplayName()}");
                 lobbyId = session.Id;
-                reach(1);
+                steps.Reach(1);
 
-                wait(host, 2);
+                steps.Wait(host, 2);
                 host.Until(() => session.Members.Count() == 2 && session.MemberIDs.Count == 2, 10);
                 Console.WriteLine($"{host.Name} members: {string.Join(", ", session.Members.Select(m => m.DisplayName))}");
                 guestId = session.Members.Select(m => m.MemberNetworkID).First(id => !id.IsLocalPlayer());
-                session.Send(new LobbyChatMessage { Text = "hello from " + host.Name });
-                reach(3);
+                session.Send(new TextMessage { Text = "hello from " + host.Name });
+                steps.Reach(3);
 
-                wait(host, 4);
+                steps.Wait(host, 4);
                 beacon.JoinState = LobbyJoinableState.NotJoinable;
                 Console.WriteLine($"{host.Name} advertises NotJoinable: {host.Run(host.Services.MatchMakingHost.AdvertiseLobby(lobbyId, beacon)).Status}");
-                reach(5);
-                wait(host, 6);
+                steps.Reach(5);
+                steps.Wait(host, 6);
                 beacon.JoinState = LobbyJoinableState.Joinable;
                 Console.WriteLine($"{host.Name} advertises Joinable: {host.Run(host.Services.MatchMakingHost.AdvertiseLobby(lobbyId, beacon)).Status}");
-                reach(7);
+                steps.Reach(7);
 
-                wait(host, 8);
+                steps.Wait(host, 8);
                 Console.WriteLine($"{host.Name} hands the lobby on: {host.Run(host.Services.MatchMakingHost.ChangeLobbyHost(lobbyId, guestId, false)).Status}");
                 host.Until(() => !session.IsHost, 10);
                 Console.WriteLine($"{host.Name} is host: {session.IsHost}");
-                reach(9);
+                steps.Reach(9);
 
-                wait(host, 10);
+                steps.Wait(host, 10);
                 host.Until(() => session.MemberIDs.Count == 1, 10);
                 Console.WriteLine($"{host.Name} leaves through AdvertiseLobby(null): {host.Run(host.Services.MatchMakingHost.AdvertiseLobby(lobbyId, null)).Status}");
                 Console.WriteLine($"{host.Name} leaves again: {(host.Services.MatchMaking.LeaveLobby(lobbyId) == null ? "unknown lobby" : "still known")}");
@@ -92,8 +72,8 @@ namespace Host
                 var guest = new Player(args[1]);
                 guest.SignIn();
                 Console.WriteLine($"{guest.Name} profile: {guest.Run(guest.Services.Profiles.GetPlayerProfile()).Status}");
-                LobbyChatMessage.Register(guest);
-                wait(guest, 1);
+                TextMessage.Register(guest);
+                steps.Wait(guest, 1);
                 var found = guest.Run(guest.Services.MatchMaking.ListLobbies(build, playlist, null, 0, 10));
                 foreach (ILobbyBeacon b in found.Result)
                 {
@@ -104,31 +84,31 @@ namespace Host
                 string text = null;
                 session.OnPlayerJoin += id => Console.WriteLine($"{guest.Name} sees join: {id.GetDisplayName()}");
                 session.OnPlayerLeave += id => Console.WriteLine($"{guest.Name} sees leave: {id}");
-                session.OnPlayerMessage += (id, m) => text = (m as LobbyChatMessage)?.Text;
+                session.OnPlayerMessage += (id, m) => text = (m as TextMessage)?.Text;
                 session.OnHostMigrated += (g, from, to) => Console.WriteLine($"{guest.Name} sees host change to {to.GetDisplayName()}");
                 session.Join();
                 Console.WriteLine($"{guest.Name} joined: {joined.Status} id={session.Id} host={session.IsHost}");
                 guest.Until(() => session.Members.Count() == 2 && session.MemberIDs.Count == 2, 10);
                 Console.WriteLine($"{guest.Name} members: {string.Join(", ", session.Members.Select(m => m.DisplayName))}");
-                reach(2);
+                steps.Reach(2);
 
-                wait(guest, 3);
+                steps.Wait(guest, 3);
                 guest.Until(() => text != null, 10);
                 Console.WriteLine($"{guest.Name} got message: {text}");
-                reach(4);
+                steps.Reach(4);
 
-                wait(guest, 5);
+                steps.Wait(guest, 5);
                 Console.WriteLine($"{guest.Name} finds it while NotJoinable: {count(guest)}");
-                reach(6);
-                wait(guest, 7);
+                steps.Reach(6);
+                steps.Wait(guest, 7);
                 Console.WriteLine($"{guest.Name} finds it while Joinable: {count(guest)}");
-                reach(8);
+                steps.Reach(8);
 
                 guest.Until(() => session.IsHost, 10);
                 Console.WriteLine($"{guest.Name} is host: {session.IsHost}");
-                wait(guest, 9);
+                steps.Wait(guest, 9);
                 Console.WriteLine($"{guest.Name} leaves: {guest.Run(guest.Services.MatchMaking.LeaveLobby(lobbyId)).Status}");
-                reach(10);
+                steps.Reach(10);
                 guest.Services.Shutdown();
             });
         }

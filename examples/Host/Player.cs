@@ -91,4 +91,30 @@ namespace Host
             if (errors.Count > 0) { throw new AggregateException(errors); }
         }
     }
+
+    /// <summary>
+    /// Steps shared by player threads: each waits, ticking, until another has reached one.
+    /// </summary>
+    public class Steps
+    {
+        int mStep;
+
+        public void Reach(int step)
+        {
+            Volatile.Write(ref mStep, step);
+        }
+
+        public bool Reached(int step)
+        {
+            return Volatile.Read(ref mStep) >= step;
+        }
+
+        public void Wait(Player player, int step)
+        {
+            if (!player.Until(() => Reached(step), 10))
+            {
+                throw new TimeoutException($"{player.Name} waited for step {step}");
+            }
+        }
+    }
 }
