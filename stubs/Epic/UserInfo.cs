@@ -2,37 +2,38 @@
 using System.Collections.Generic;
 using Epic.OnlineServices.Platform;
 
-namespace Epic.OnlineServices.UserInfo;
-
-public class QueryUserInfoOptions { public EpicAccountId LocalUserId, TargetUserId; }
-public class CopyUserInfoOptions : QueryUserInfoOptions { }
-public class QueryUserInfoCallbackInfo { public Result ResultCode; public EpicAccountId LocalUserId, TargetUserId; }
-public class UserInfoData { public string DisplayName; }
-public delegate void OnQueryUserInfoCallback(QueryUserInfoCallbackInfo data);
-
-public sealed class UserInfoInterface
+namespace Epic.OnlineServices.UserInfo
 {
-    readonly PlatformInterface mPlatform;
-    // Account -> display name, as of this platform's last QueryUserInfo.
-    readonly Dictionary<string, string> mCache = new();
+    public class QueryUserInfoOptions { public EpicAccountId LocalUserId, TargetUserId; }
+    public class CopyUserInfoOptions : QueryUserInfoOptions { }
+    public class QueryUserInfoCallbackInfo { public Result ResultCode; public EpicAccountId LocalUserId, TargetUserId; }
+    public class UserInfoData { public string DisplayName; }
+    public delegate void OnQueryUserInfoCallback(QueryUserInfoCallbackInfo data);
 
-    internal UserInfoInterface(PlatformInterface platform) { mPlatform = platform; }
-
-    public void QueryUserInfo(QueryUserInfoOptions options, object clientData, OnQueryUserInfoCallback completionDelegate)
+    public sealed class UserInfoInterface
     {
-        string target = OnlineService.Id(options.TargetUserId) ?? "", name;
-        lock (OnlineService.Instance.Lock) { OnlineService.Instance.AccountName.TryGetValue(target, out name); }
-        var info = new QueryUserInfoCallbackInfo { ResultCode = name != null ? Result.Success : Result.NotFound, LocalUserId = options.LocalUserId, TargetUserId = options.TargetUserId };
-        mPlatform.Post(() =>
+        readonly PlatformInterface mPlatform;
+        // Account -> display name, as of this platform's last QueryUserInfo.
+        readonly Dictionary<string, string> mCache = new();
+
+        internal UserInfoInterface(PlatformInterface platform) { mPlatform = platform; }
+
+        public void QueryUserInfo(QueryUserInfoOptions options, object clientData, OnQueryUserInfoCallback completionDelegate)
         {
-            lock (mCache) { mCache[target] = name ?? mCache.GetValueOrDefault(target); }
-            completionDelegate?.Invoke(info);
-        });
-    }
+            string target = OnlineService.Id(options.TargetUserId) ?? "", name;
+            lock (OnlineService.Instance.Lock) { OnlineService.Instance.AccountName.TryGetValue(target, out name); }
+            var info = new QueryUserInfoCallbackInfo { ResultCode = name != null ? Result.Success : Result.NotFound, LocalUserId = options.LocalUserId, TargetUserId = options.TargetUserId };
+            mPlatform.Post(() =>
+            {
+                lock (mCache) { mCache[target] = name ?? mCache.GetValueOrDefault(target); }
+                completionDelegate?.Invoke(info);
+            });
+        }
 
-    public Result CopyUserInfo(CopyUserInfoOptions options, out UserInfoData outUserInfo)
-    {
-        lock (mCache) { outUserInfo = mCache.GetValueOrDefault(OnlineService.Id(options.TargetUserId) ?? "") is string name ? new UserInfoData { DisplayName = name } : null; }
-        return outUserInfo == null ? Result.NotFound : Result.Success;
+        public Result CopyUserInfo(CopyUserInfoOptions options, out UserInfoData outUserInfo)
+        {
+            lock (mCache) { outUserInfo = mCache.GetValueOrDefault(OnlineService.Id(options.TargetUserId) ?? "") is string name ? new UserInfoData { DisplayName = name } : null; }
+            return outUserInfo == null ? Result.NotFound : Result.Success;
+        }
     }
 }
