@@ -87,8 +87,7 @@ namespace Carbon.Network
         protected IClock mClock;
         protected NetworkMessageFactory mMessageFactory;
         protected TransportLayerBase mTransportLayer;
-        protected IDebugPlayerPing mDebugPlayerPing;
-        public IDebugPlayerPing DebugPlayerPing => mDebugPlayerPing;
+        public IDebugPlayerPing DebugPlayerPing { get; private set; }
 
         readonly HashSet<NetworkPlayerID> mOpen = new HashSet<NetworkPlayerID>();
         readonly Dictionary<NetworkPlayerID, KeyValuePair<NetworkPlayerID, ConnectionState>[]> mViews = new Dictionary<NetworkPlayerID, KeyValuePair<NetworkPlayerID, ConnectionState>[]>();
@@ -144,7 +143,7 @@ namespace Carbon.Network
 
         public void SetDebugPlayerPing(IDebugPlayerPing playerPing)
         {
-            mDebugPlayerPing = playerPing;
+            DebugPlayerPing = playerPing;
         }
 
         public bool IsPlayerConnectionOpen(NetworkPlayerID playerID)
