@@ -36,9 +36,15 @@ namespace Systems.Online.Epic.Tests
         }
 
         [Fact]
-        public void ProfileHoldsTheDisplayName()
+        public void ProfileHoldsTheDisplayNameAndFailsBeforeSignIn()
         {
             var player = new Player("auth-profile");
+            // No account yet: the user info query fails and so does the request, without waiting for its timeout.
+            var none = player.Services.Profiles.GetPlayerProfile();
+            none.Execute();
+            Assert.True(player.Until(none.IsComplete, 5));
+            Assert.Equal(RequestStatus.Error, none.Status);
+
             player.SignIn();
             var profile = player.Run(player.Services.Profiles.GetPlayerProfile());
             Assert.Equal(RequestStatus.Success, profile.Status);

@@ -90,6 +90,7 @@ namespace Systems.Online.Epic.Profile.Tasks
             else
             {
                 Carbon.Core.Log.Error(Systems.Debugging.Channel.Network, "onQueryUserInfoCallback error code: {0}", callbackInfo.ResultCode);
+                OnError((int)callbackInfo.ResultCode);
             }
         }
     }
