@@ -41,6 +41,13 @@ namespace Systems.Online.Epic.Tests
             return player.Run(player.Services.Storage.DownloadStorageObject(player.Name, file, mDir));
         }
 
+        // Hands out at most 1000 bytes a Read, as network and buffered streams may.
+        sealed class TrickleStream : MemoryStream
+        {
+            public TrickleStream(byte[] data) : base(data) { }
+            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 1000));
+        }
+
         [Fact]
         public void UploadThenReadBack()
         {
@@ -49,6 +56,10 @@ namespace Systems.Online.Epic.Tests
             Assert.Equal(RequestStatus.Success, upload.Status);
             Assert.Equal("save", upload.Result);
             Assert.Equal("hello cloud", Encoding.UTF8.GetString(Read(player, "save")));
+
+            byte[] data = Enumerable.Range(1, 3000).Select(i => (byte)i).ToArray();
+            Assert.Equal(RequestStatus.Success, player.Run(player.Services.Storage.UploadStorageObject(player.Name, "trickle", new TrickleStream(data))).Status);
+            Assert.Equal(data, Read(player, "trickle"));
         }
 
         [Fact]

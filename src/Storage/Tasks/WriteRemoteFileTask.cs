@@ -39,9 +39,8 @@ namespace Systems.Online.Epic.Storage.Tasks
             mTotalSize = (uint)(data.Length - data.Position);
             var buffer = new byte[mTotalSize];
             mData = new MemoryStream(buffer);
-            // A single Read is not guaranteed to fill the buffer; any bytes it does not fill stay
-            // zero.
-            data.Read(buffer, 0, (int)mTotalSize);
+            // Reads until the buffer is full, as a single Read may return fewer bytes than asked.
+            data.ReadExactly(buffer, 0, (int)mTotalSize);
         }
 
         protected void OnEpicStateChanged(EpicTask<string> task, eEpicState oldState, eEpicState newState)
