@@ -121,7 +121,7 @@ namespace Systems.Online.Epic.Market
             System.Globalization.CultureInfo chosenCulture;
 
             //Look if the current culture is available
-            chosenCulture = possibleCultures.Find(x => x == System.Globalization.CultureInfo.CurrentCulture);
+            chosenCulture = possibleCultures.Find(x => x.Equals(System.Globalization.CultureInfo.CurrentCulture));
 
             //Look if the current culture language is available
             chosenCulture = chosenCulture ?? possibleCultures.Find(x => x.TwoLetterISOLanguageName == System.Globalization.CultureInfo.CurrentCulture.TwoLetterISOLanguageName);
