@@ -69,6 +69,9 @@ namespace Systems.Online.Epic.Tests
             Upload(player, "save", Encoding.UTF8.GetBytes("hello folder"));
             Assert.Equal(RequestStatus.Success, Download(player, "save").Status);
             Assert.Equal("hello folder", File.ReadAllText(Path.Combine(mDir, "save")));
+            // Into a folder that does not exist: the request ends in error.
+            var none = player.Run(player.Services.Storage.DownloadStorageObject(player.Name, "save", Path.Combine(mDir, "none")));
+            Assert.Equal(RequestStatus.Error, none.Status);
         }
 
         [Fact]

@@ -181,8 +181,17 @@ namespace Systems.Online.Epic.Storage.Tasks
                 switch (data.ResultCode)
                 {
                     case global::Epic.OnlineServices.Result.Success:
-                        System.IO.File.WriteAllBytes(System.IO.Path.Combine(mFileDir, mOriginalFileName), mBuffer);
-                        EpicState = eEpicState.ResultSuccess;
+                        // A file that cannot be written (no such folder, say) ends the task in error.
+                        try
+                        {
+                            System.IO.File.WriteAllBytes(System.IO.Path.Combine(mFileDir, mOriginalFileName), mBuffer);
+                            EpicState = eEpicState.ResultSuccess;
+                        }
+                        catch (Exception e) when (e is System.IO.IOException || e is UnauthorizedAccessException)
+                        {
+                            mTaskError = new EpicError() { Reason = ErrorReason.Unknown, Exception = e, Message = e.Message };
+                            EpicState = eEpicState.ResultError;
+                        }
                         break;
                     default:
                         // A failure recorded by the data callback keeps its own message; otherwise
