@@ -202,6 +202,51 @@ namespace Systems.Online.Epic.Tests
             lobby.Leave();
         }
 
+        [Fact]
+        public void StatesHandleMemberEventsOfTheirLobby()
+        {
+            Player player = SignedIn("automatch-members");
+            EpicAutomatchLobby lobby = HostLobby(player, MatchType.Ranked);
+            int starts = 0, leaves = 0;
+            lobby.OnAutomatchStart += (id, type) => starts++;
+            lobby.OnPlayerLeaveLobby += () => leaves++;
+            void Raise(string name, object info) => typeof(EpicAutomatchLobby).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(lobby, new[] { info });
+            // A lobby update is neither a match start nor a leave; a member leaving is.
+            Raise("OnLobbyDataUpdated", new LobbyUpdateReceivedCallbackInfo { LobbyId = lobby.LobbyId });
+            Assert.Equal((0, 0), (starts, leaves));
+            Raise("OnLobbyMemberStatusUpdated", new LobbyMemberStatusReceivedCallbackInfo { LobbyId = lobby.LobbyId, TargetUserId = lobby.MatchMakingHelper.LocalUserId, CurrentStatus = LobbyMemberStatus.Left });
+            Assert.Equal((0, 1), (starts, leaves));
+
+            lobby.AssignPlayerToTeam(lobby.StrLocalMemberID, 0);
+            lobby.AssignPlayerToTeam("p1", 0);
+            var machine = new AutomatchStateMachine(Data(null, Mode(2)));
+            machine.StartFSM(new ProbeState(lobby));
+            // A member leaving and joining again before the transition keeps its team.
+            lobby.OnLobbyMemberLeft(lobby.LobbyId, "p1");
+            lobby.OnLobbyMemberJoined(lobby.LobbyId, "p1");
+            machine.Tick();
+            Assert.IsType<PlayersTransitioningAutomatchState>(machine.CurrentState);
+            Assert.True(lobby.TryGetPlayerTeamID("p1", out int team));
+            Assert.Equal(0, team);
+
+            // After an aborted migration a joiner is placed on a team with room.
+            machine.StartFSM(new PlayersTransitioningAutomatchState(lobby, AutomatchState.MigratingLobby));
+            lobby.OnLobbyMemberJoined(lobby.LobbyId, "p2");
+            Assert.True(lobby.TryGetPlayerTeamID("p2", out team));
+            Assert.Equal(1, team);
+
+            // While migrating, a leave from the old lobby before the target is joined changes nothing.
+            EpicAutomatchLobby target = HostLobby(player, MatchType.Ranked);
+            machine.StartFSM(new MigratingAutomatchState(lobby, target.LobbyId));
+            lobby.OnLobbyMemberLeft(lobby.LobbyId, "p2");
+            Assert.IsType<MigratingAutomatchState>(machine.CurrentState);
+            // Shut down before its search returns, the state ignores the answer.
+            machine.Shutdown();
+            player.Tick();
+            player.Tick();
+            target.Leave();
+        }
+
         private sealed class ProbeState : AutomatchStateBase
         {
             public ProbeState(EpicAutomatchLobby lobby) : base(lobby) { }

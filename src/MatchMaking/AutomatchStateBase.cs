@@ -156,8 +156,11 @@ namespace Systems.Online.Epic.MatchMaking
                     TransitionTo(new PlayersTransitioningAutomatchState(mAutomatchLobby, AutomatchState));
                 }
 
-                // Dictionary.Add throws if this member already has a pending entry.
-                CommonData.PendingPlayerTransitions.Add(memberNo, true);
+                // A join that follows a pending leave cancels it, so the member keeps its team.
+                if (!CommonData.PendingPlayerTransitions.Remove(memberNo))
+                {
+                    CommonData.PendingPlayerTransitions.Add(memberNo, true);
+                }
             }
         }
 

@@ -417,6 +417,7 @@ namespace Systems.Online.Epic.MatchMaking
             // The previous host is captured before UpdateLocalLobbyData so a change can be
             // detected; an invalid previous ID, as on the first update, raises no migration event.
             var lastHostID = this.HostPlayerID;
+            bool wasCompleted = AutomatchCompleted;
             UpdateLocalLobbyData();
             if (lastHostID.IsValid() && !this.HostPlayerID.Equals(lastHostID))
             {
@@ -429,9 +430,9 @@ namespace Systems.Online.Epic.MatchMaking
 
             OnAutomacthPlayerInfoChanged?.Invoke(0, false);
 
-            OnAutomatchStart?.Invoke(string.Empty, MatchType.Ranked);
-
-            OnPlayerLeaveLobby?.Invoke();
+            // The match starts with the update that first shows the automatch completed.
+            if (!wasCompleted && AutomatchCompleted)
+                OnAutomatchStart?.Invoke(LobbyId, MatchType);
         }
 
         private void OnLobbyMemberDataUpdated(LobbyMemberUpdateReceivedCallbackInfo callbackInfo)
@@ -470,6 +471,7 @@ namespace Systems.Online.Epic.MatchMaking
             }
             else if (callbackInfo.CurrentStatus == LobbyMemberStatus.Left || callbackInfo.CurrentStatus == LobbyMemberStatus.Disconnected || callbackInfo.CurrentStatus == LobbyMemberStatus.Closed || callbackInfo.CurrentStatus == LobbyMemberStatus.Kicked)
             {
+                OnPlayerLeaveLobby?.Invoke();
                 if (OnLobbyMemberLeft != null)
                     OnLobbyMemberLeft(LobbyId, memberID);
             }

@@ -57,6 +57,12 @@ namespace Systems.Online.Epic.MatchMaking
 
             mMatchMakingHelper.SearchLobby(mLobbySearchHandle, (LobbySearchFindCallbackInfo callbackInfo) =>
             {
+                // A state that has exited, and released the search, ignores its answer.
+                if (mLobbySearchHandle == null)
+                {
+                    return;
+                }
+
                 if (callbackInfo.ResultCode == Result.Success)
                 {
                     if (mMatchMakingHelper.GetSearchLobbyIdByIndex(mLobbySearchHandle, 0, out LobbyDetails lobbyDetailsHandle, out LobbyDetailsInfo info))
@@ -69,6 +75,10 @@ namespace Systems.Online.Epic.MatchMaking
                         // The details handle is released right after the join request, and the
                         // join callback reports only the lobby id.
                         lobbyDetailsHandle.Release();
+                    }
+                    else
+                    {
+                        mAutomatchStateError = true;
                     }
                 }
                 else
@@ -160,11 +170,12 @@ namespace Systems.Online.Epic.MatchMaking
 
         /// <summary>
         /// Aborts the migration when a player from the old lobby's teams leaves the target lobby;
-        /// the flag keeps it to a single abort.
+        /// the flag keeps it to a single abort. Leaves from the old lobby, which this handler also
+        /// gets, or before the target is joined, are ignored.
         /// </summary>
         protected override void OnLobbyMemberLeftHandler(string lobbyId, string memberNo)
         {
-            if (lobbyId == mMigratingLobby.LobbyId && mAutomatchLobby.TryGetPlayerTeamID(memberNo, out int teamID) && !mTransitioningState)
+            if (lobbyId == mMigratingLobby?.LobbyId && mAutomatchLobby.TryGetPlayerTeamID(memberNo, out int teamID) && !mTransitioningState)
             {
                 mTransitioningState = true;
                 mMigratingLobby.OnLobbyMemberLeft -= OnLobbyMemberLeftHandler;

@@ -135,7 +135,7 @@ namespace Systems.Online.Epic.MatchMaking
                     mAutomatchLobby.KickPlayer(memberNo);
                 }
             }
-            else if (mPreviousState == AutomatchState.SearchingForAllies || mPreviousState == AutomatchState.WaitingForOpponents)
+            else if (mPreviousState == AutomatchState.SearchingForAllies || mPreviousState == AutomatchState.WaitingForOpponents || mPreviousState == AutomatchState.MigratingLobby)
             {
                 int teamAssigned = mAutomatchLobby.AssignPlayerToTeam(memberNo, -1);
                 if (teamAssigned == -1)
