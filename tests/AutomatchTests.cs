@@ -247,6 +247,23 @@ namespace Systems.Online.Epic.Tests
             target.Leave();
         }
 
+        [Fact]
+        public void AutomatchFailsWithoutALobbyAndFindsItsModesAfterStop()
+        {
+            var player = new Player("automatch-signed-out");
+            var service = (MatchMakingService)player.Services.MatchMaking;
+            var config = new HostBeacon { Playlist = "1v1", MatchType = MatchType.Ranked, SlotsMaximum = 2 };
+            var stats = new[] { KeyValuePair.Create(HostData.Rating1v1, 1500) };
+            service.Automatch(config, stats);
+            service.Stop();
+            var request = player.Run(service.Automatch(config, stats));
+            var modes = (IDictionary<GameModeSearchAttribute, Suid[]>)typeof(MatchMakingService).GetField("mGameModeSearchAttributes", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service);
+            Assert.NotEmpty(modes);
+            // Not signed in, so the lobby cannot be created.
+            Assert.Equal(RequestStatus.Failed, request.Status);
+            Assert.Equal((int)global::Epic.OnlineServices.Result.InvalidParameters, request.Error.ErrorCode);
+        }
+
         private sealed class ProbeState : AutomatchStateBase
         {
             public ProbeState(EpicAutomatchLobby lobby) : base(lobby) { }

@@ -75,10 +75,9 @@ namespace Systems.Online.Epic.MatchMaking
         {
             if (mGameModeSearchAttributes != null)
             {
-                // Clearing leaves the dictionary in place, so the null check in
-                // IntializeGameModeSearchAttributes does not rebuild it and the next automatch
-                // gets an empty mode set.
-                mGameModeSearchAttributes.Clear();
+                // Dropped rather than cleared, so the next automatch builds the table again and a
+                // running one keeps its own.
+                mGameModeSearchAttributes = null;
             }
         }
 
@@ -88,7 +87,8 @@ namespace Systems.Online.Epic.MatchMaking
 
         public IRequest<ILobbySession> Automatch(ILobbyBeacon automatchConfig, IEnumerable<KeyValuePair<Suid, int>> localMMRStats)
         {
-            // The game mode table is built once on first automatch and needs both bound services.
+            // The game mode table is built on the first automatch after start or Stop and needs both
+            // bound services.
             IntializeGameModeSearchAttributes();
             return new AutomatchTask(NetworkService, MatchMakingHelper, automatchConfig, createSession, OnAutmatchStateMachineUpdate, mGameModeSearchAttributes, localMMRStats);
         }

@@ -161,10 +161,12 @@ namespace Systems.Online.Epic.MatchMaking.Tasks
                 break;
                 case eEpicState.Complete:
                 {
-                    // Assumes the lobby was created. A task that reaches Complete with no state
-                    // machine would throw here.
-                    mAutomatchStateMachine.OnPostStateTransition -= OnStateTransition;
-                    mAutomatchStateMachine.Shutdown();
+                    // A task whose lobby was never created has no state machine to shut down.
+                    if (mAutomatchStateMachine != null)
+                    {
+                        mAutomatchStateMachine.OnPostStateTransition -= OnStateTransition;
+                        mAutomatchStateMachine.Shutdown();
+                    }
                 }
                 break;
                 case eEpicState.ResultTimeout:
@@ -271,7 +273,7 @@ namespace Systems.Online.Epic.MatchMaking.Tasks
             }
             else
             {
-                EpicState = eEpicState.ResultError;
+                OnMatchMakingError(callbackInfo.ResultCode);
             }
         }
     }
