@@ -170,7 +170,8 @@ namespace Systems.Online.Epic.Tests
         [Fact]
         public void SearchStageWidensTheAcceptedMMRRange()
         {
-            EpicAutomatchLobby lobby = HostLobby(SignedIn("automatch-stages"), MatchType.Ranked);
+            Player player = SignedIn("automatch-stages");
+            EpicAutomatchLobby lobby = HostLobby(player, MatchType.Ranked);
             var rules = new MatchMakingRulesAttributes
             {
                 MinMMR = 100,
@@ -199,7 +200,14 @@ namespace Systems.Online.Epic.Tests
             Assert.Equal((100, 110), Range(search, 10));
             lobby.CurrentAutomatchStage = 2;
             Assert.Equal((int.MinValue, int.MaxValue), Range(search, 1000));
-            lobby.Leave();
+
+            // The closest lobby wins, the first one found included.
+            lobby.TeamInfo[lobby.LocalTeamID].MMR = 1000;
+            var near = WaitingForOpponents(player, 1050);
+            var far = WaitingForOpponents(player, 1150);
+            var best = typeof(SearchingForLobbiesBaseState).GetMethod("FindBestMatchedLobby", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.Same(near, best.Invoke(search, new object[] { new List<IAutomatchLobby> { near, far } }));
+            new[] { lobby, near, far }.ToList().ForEach(l => l.Leave());
         }
 
         [Fact]
@@ -292,6 +300,17 @@ namespace Systems.Online.Epic.Tests
             lobby.MaxTeamSize = 2;
             lobby.SetTeamCount(2);
             lobby.UpdateLocalLobbyData();
+            return lobby;
+        }
+
+        // A lobby of another party waiting for opponents, its team at the MMR given.
+        private static EpicAutomatchLobby WaitingForOpponents(Player player, int mmr)
+        {
+            EpicAutomatchLobby lobby = HostLobby(player, MatchType.Ranked);
+            lobby.JoinState = LobbyJoinableState.OpenToAll;
+            lobby.AutomatchState = AutomatchState.WaitingForOpponents;
+            lobby.AssignPlayerToTeam(lobby.StrLocalMemberID);
+            lobby.TeamInfo[0].MMR = mmr;
             return lobby;
         }
 

@@ -158,13 +158,13 @@ namespace Systems.Online.Epic.MatchMaking
                 return;
             }
 
-            // The buffer is cleared only when results exist; with zero results it still holds the
-            // lobbies from the previous search and those are evaluated again.
+            // The buffer is cleared for every search, so zero results evaluate no lobby from an
+            // earlier search.
             uint lobbyCount = mAutomatchLobby.MatchMakingHelper.GetSearchResultsCount(mLobbySearch);
+            mPotentialLobbiesBuffer.Clear();
             if (lobbyCount > 0)
             {
                 // Need to create EpicLobbyInfo for all possible Lobbies.
-                mPotentialLobbiesBuffer.Clear();
                 for (uint i = 0; i < lobbyCount; ++i)
                 {
                     LobbyDetails outHandle = null;
@@ -253,17 +253,17 @@ namespace Systems.Online.Epic.MatchMaking
                     if (otherTeamMMR < currentStageMinimumMMR || otherTeamMMR > currentStageMaximumMMR)
                         continue;
 
+                    // Every accepted lobby gets its gap, the first one included, so later ones
+                    // are compared against it.
+                    info.MinMMRDiff = Math.Abs(myTeamMMR - otherTeamMMR);
+
                     // First time evaluating
                     if (candidate.Lobby == null)
                     {
-                        // The first accepted lobby keeps its default MinMMRDiff, because the gap
-                        // is set only for later lobbies before they are compared.
                         candidate = info;
                     }
                     else // Evaluate the best match
                     {
-                        info.MinMMRDiff = Math.Abs(myTeamMMR - otherTeamMMR);
-
                         if (LobbyEvaluationInfo.CompareRanked(info, candidate, desiredState, mCurrentPlaylistBitmask) == LobbyCompareResult.Success)
                         {
                             candidate = info;
