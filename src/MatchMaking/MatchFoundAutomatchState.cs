@@ -141,8 +141,8 @@ namespace Systems.Online.Epic.MatchMaking
         }
 
         /// <summary>
-        /// The seed is the current UTC second, so only 60 seeds can ever occur.
+        /// Seeded by the runtime, so hosts started in the same second do not draw the same maps.
         /// </summary>
-        static private readonly global::System.Random sRandom = new global::System.Random(DateTime.UtcNow.Second);
+        static private readonly global::System.Random sRandom = new global::System.Random();
     }
 }

@@ -20,10 +20,10 @@ namespace Systems.Online.Epic.MatchMaking
 
         #region Member Data
         /// <summary>
-        /// Seeding with only the current second gives at most 60 different sequences, and the
+        /// Seeded by the runtime, so clients started together still wait for different times; the
         /// generator is shared by every waiting state.
         /// </summary>
-        private static readonly System.Random sRandom = new System.Random(System.DateTime.UtcNow.Second);
+        private static readonly System.Random sRandom = new System.Random();
         #endregion
 
         #region MyRegion
