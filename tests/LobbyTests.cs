@@ -1,14 +1,18 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Carbon.Attributes;
 using Carbon.Core;
 using Carbon.Network;
 using Carbon.Online;
 using Carbon.Online.MatchMaking;
+using Epic.OnlineServices;
+using Epic.OnlineServices.Lobby;
 using Host;
 using Systems.Online.Epic.MatchMaking;
+using Systems.Online.Epic.MatchMaking.Tasks;
 using Xunit;
 
 namespace Systems.Online.Epic.Tests
@@ -290,7 +294,11 @@ namespace Systems.Online.Epic.Tests
         public void GameplayFlagIsKeptAndUnknownLobbiesCannotBeLeft()
         {
             var player = new Player("lobby-flags");
+            player.SignIn();
             Assert.Null(player.Services.MatchMaking.LeaveLobby("no-such-lobby"));
+            Assert.Equal(RequestStatus.Failed, player.Run(player.Services.MatchMakingHost.ChangeLobbyHost("no-such-lobby", null, false)).Status);
+            var advertise = player.Run(player.Services.MatchMakingHost.AdvertiseLobby("no-such-lobby", null));
+            Assert.Equal((RequestStatus.Failed, null), (advertise.Status, advertise.Result));
             player.Services.MatchMaking.SetInGameplay(true);
             Assert.True(player.Services.MatchMaking.IsInGamePlay());
             player.Services.MatchMaking.SetInGameplay(false);

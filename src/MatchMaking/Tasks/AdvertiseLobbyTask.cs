@@ -61,6 +61,13 @@ namespace Systems.Online.Epic.MatchMaking.Tasks
 
                 case eEpicState.Activate:
                 {
+                    // without a beacon there is nothing to create, and without a session nothing to leave
+                    if (mExistingLobby == null && mLobbyBeacon == null)
+                    {
+                        OnMatchMakingError(global::Epic.OnlineServices.Result.NotFound);
+                        break;
+                    }
+
                     // if the session doesnt exist, we create it
                     if (mExistingLobby == null)
                     {

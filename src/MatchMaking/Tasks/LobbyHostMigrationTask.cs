@@ -35,6 +35,13 @@ namespace Systems.Online.Epic.MatchMaking.Tasks
                     break;
                 case eEpicState.Activate:
                     {
+                        // No lobby is handed in for an id that is not active, so there is nothing to promote in.
+                        if (mLobby == null)
+                        {
+                            OnMatchMakingError(global::Epic.OnlineServices.Result.NotFound);
+                            break;
+                        }
+
                         PromoteMemberOptions promoteOptions = new PromoteMemberOptions()
                         {
                             LobbyId = this.mLobby.LobbyID,
