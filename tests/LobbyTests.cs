@@ -149,6 +149,11 @@ namespace Systems.Online.Epic.Tests
                     steps.Reach(step);
                     steps.Wait(host, step + 1);
                 }
+                var helper = ((MatchMakingService)host.Services.MatchMaking).MatchMakingHelper;
+                var leave = new AdvertiseLobbyTask(host.Services.Networking, helper, null, (EpicGameLobby)session, _ => { }, _ => { });
+                leave.EpicState = EpicTask.eEpicState.Activate;
+                Assert.Equal(EpicTask.eEpicState.PendingResult, leave.EpicState);
+                Assert.True(host.Until(() => leave.EpicState == EpicTask.eEpicState.ResultSuccess, 10));
             }, (guest, session, steps) =>
             {
                 for (int step = 3; step <= 5; step += 2)

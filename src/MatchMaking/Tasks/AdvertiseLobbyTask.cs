@@ -103,9 +103,8 @@ namespace Systems.Online.Epic.MatchMaking.Tasks
                             // A null result is what sends FinalizeState down the mOnLeft branch.
                             mTaskResult = null;
 
-                            // Success is reported before OnLobbyLeave runs. A later leave error
-                            // still sets ResultError from that callback.
-                            EpicState = eEpicState.ResultSuccess;
+                            // OnLobbyLeave sets the result once the service has answered.
+                            EpicState = eEpicState.PendingResult;
                         }
                         // if valid, we just update the info on the beacon to the provided data
                         else
