@@ -118,8 +118,11 @@ namespace Systems.Online.Epic.Tests
         [Fact]
         public void GroupMessageReachesTheGuest()
         {
+            var random = new Random(8);
+            string incompressible = new string(Enumerable.Range(0, 6000).Select(_ => (char)random.Next(33, 127)).ToArray());
             InLobby("lobby-message", (host, session, steps) =>
             {
+                session.Send(new TextMessage { Text = incompressible });
                 session.Send(new TextMessage { Text = "hello" });
                 steps.Wait(host, 3);
             }, (guest, session, steps) =>

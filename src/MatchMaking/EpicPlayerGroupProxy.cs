@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Carbon.Core;
 using Carbon.Core.Collections;
 using Carbon.Core.IO.Streams;
 using Carbon.Network;
@@ -213,6 +214,12 @@ namespace Systems.Online.Epic.MatchMaking {
             
             message.Write(mOutgoingDataCachedWriter);
             int encodedDataLength = LZ4Codec.Encode(mOutgoingMessageBuffer, 0, mOutgoingDataCachedWriter.DataLength, mOutgoingEpicBuffer, 0, 4096);
+            // A message that does not compress into 4096 bytes is not sent: the transport puts each
+            // message back together in a 4096-byte buffer.
+            if (encodedDataLength <= 0) {
+                Log.Error(Log.Channel.Network, "[EOS]Group message of {0} bytes does not fit 4096 bytes compressed; not sent", mOutgoingDataCachedWriter.DataLength);
+                return;
+            }
             
             if (targetPlayer == NetworkPlayerID.kInvalidID) {
                 SendMessageInLobbyToEveryone(mOutgoingEpicBuffer,encodedDataLength);
