@@ -235,6 +235,10 @@ namespace Systems.Online.Epic.Tests
                 GlobalOptions.Raw.SetForThread("lan.allow_incompatible", "true");
                 Assert.Equal(1, found(kBuild + 1));
                 GlobalOptions.Raw.SetForThread("lan.allow_incompatible", "false");
+                var helper = ((MatchMakingService)host.Services.MatchMaking).MatchMakingHelper;
+                Func<int, int> above = build => host.Run(new LobbyListTask(helper, 10, new[]
+                    { new LobbyFilter { FilterType = LobbyFilter.eFilterType.GreaterThan, Key = EpicLobbyBeacon.kLobbyBuild, NumericValue = build } })).Result.Count(b => b.Id == session.Id);
+                Assert.Equal((1, 0), (above(kBuild - 1), above(kBuild)));
                 host.Services.Shutdown();
             });
         }

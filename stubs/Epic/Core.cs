@@ -12,7 +12,7 @@ namespace Epic.OnlineServices
         AlreadyConfigured, LimitExceeded, UnexpectedError, LobbyNotOwner, LobbyTooManyPlayers, LobbyNotAllowed
     }
 
-    public enum ComparisonOp { Equal, Distance }
+    public enum ComparisonOp { Equal, GreaterThan, Distance }
     public enum LoginStatus { NotLoggedIn, LoggedIn }
 
     // Ids are 32 lower-case hex characters; one made from anything else is not valid.

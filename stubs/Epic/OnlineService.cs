@@ -143,7 +143,8 @@ namespace Epic.OnlineServices
 
         static double? Number(LobbyAttribute a) => double.TryParse(Text(a), NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? d : null;
 
-        // By id: that lobby, or NotFound. Else the public-advertised lobbies matching every parameter, nearest first.
+        // By id: that lobby, or NotFound. Else the public-advertised lobbies matching every parameter (Equal as text,
+        // GreaterThan and Distance as numbers), nearest first.
         public List<LobbyDetails> Search(string lobbyId, List<(LobbyAttribute, ComparisonOp)> parameters, uint maxResults, out Result result)
         {
             result = lobbyId != null && Lobby(lobbyId, null) == null ? Result.NotFound : Result.Success;
@@ -157,7 +158,7 @@ namespace Epic.OnlineServices
                 {
                     LobbyAttribute a = Find(lobby.Attributes, p.Data.Key);
                     double? x = Number(a), y = Number(p);
-                    match &= op == ComparisonOp.Equal ? a != null && Text(a) == Text(p) : x.HasValue && y.HasValue;
+                    match &= op == ComparisonOp.Equal ? a != null && Text(a) == Text(p) : op == ComparisonOp.GreaterThan ? x > y : x.HasValue && y.HasValue;
                     distance += op == ComparisonOp.Distance && match ? Math.Abs(x.Value - y.Value) : 0;
                 }
                 if (match) { found.Add((lobby, distance)); }

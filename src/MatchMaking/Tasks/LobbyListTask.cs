@@ -65,9 +65,8 @@ namespace Systems.Online.Epic.MatchMaking.Tasks
                                     MatchMakingHelper.SetSearchStrParameter(mLobbySearch, filter.Key, filter.NumericValue.ToString(), ComparisonOp.Equal);
                                     break;
                                 case LobbyFilter.eFilterType.GreaterThan:
-                                    // GreaterThan maps to Distance, which ranks results by
-                                    // nearness to the value rather than excluding smaller ones.
-                                    MatchMakingHelper.SetSearchStrParameter(mLobbySearch, filter.Key, filter.NumericValue.ToString(), ComparisonOp.Distance);
+                                    // Only lobbies whose value is greater than the number are found.
+                                    MatchMakingHelper.SetSearchStrParameter(mLobbySearch, filter.Key, filter.NumericValue.ToString(), ComparisonOp.GreaterThan);
                                     break;
                             }
                         }
