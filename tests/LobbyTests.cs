@@ -103,6 +103,17 @@ namespace Systems.Online.Epic.Tests
                 Assert.True(session.IsHost);
                 Assert.Equal("lobby-create-host", session.Name);
                 Assert.Equal(2, session.MemberIDs.Count);
+                // A third member's data arrives before its Joined status: one join is reported.
+                var lobby = (EpicGameLobby)session;
+                int joins = 0;
+                lobby.OnLobbyMemberJoined += (id, member) => joins++;
+                var third = ProductUserId.FromString("0123456789abcdef0123456789abcdef");
+                foreach (string callback in new[] { "OnLobbyMemberDataUpdated", "OnLobbyMemberStatusUpdated" })
+                {
+                    typeof(EpicGameLobby).GetMethod(callback, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(lobby,
+                        new object[] { new LobbyMemberStatusReceivedCallbackInfo { LobbyId = lobby.LobbyID, TargetUserId = third, CurrentStatus = LobbyMemberStatus.Joined } });
+                }
+                Assert.Equal(1, joins);
                 steps.Wait(host, 3);
             }, (guest, session, steps) =>
             {

@@ -386,12 +386,17 @@ namespace Systems.Online.Epic.MatchMaking
             var playerID = MatchMakingHelper.GetNetworkPlayerIDFromString(userIdStr);
 
             // Member data can arrive before the Joined status. In that case the entry is created
-            // here without raising OnLobbyMemberJoined, and the later Joined status will not raise
-            // it either.
+            // here and OnLobbyMemberJoined is raised, since the later Joined status finds the entry
+            // and raises nothing.
             if (!mLobbyMembers.TryGetValue(userIdStr, out member))
             {
                 epicLobbyMember = new EpicLobbyMember(MatchMakingHelper, playerID, LobbyID);
                 mLobbyMembers[userIdStr] = epicLobbyMember;
+
+                if (OnLobbyMemberJoined != null)
+                {
+                    OnLobbyMemberJoined(LobbyID, userIdStr);
+                }
             }
             else
             {
