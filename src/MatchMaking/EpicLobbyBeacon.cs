@@ -408,25 +408,28 @@ namespace Systems.Online.Epic.MatchMaking
             }
 
             SlotsMaximum = (int)lobbyDetailsInfo.MaxMembers;
-            // Metadata is cleared without the lock, then filled with every attribute that is not a
+            // Metadata is cleared under the lock, then filled with every attribute that is not a
             // system key.
-            mMetaData.Clear();
-            string attributeKey = null;
-            string attributeValue = null;
-            uint attributeCount = MatchMakingHelper.GetLobbyAttributeCount(lobbyDetails, this.LobbyId);
-            for (uint iAttribute = 0; iAttribute < attributeCount; iAttribute++)
+            lock (mLockObject)
             {
-                global::Epic.OnlineServices.Lobby.Attribute lobbyAttribute = new global::Epic.OnlineServices.Lobby.Attribute();
-                if (MatchMakingHelper.GetLobbyAttributeByIndex(lobbyDetails, this.LobbyId, iAttribute, out lobbyAttribute))
+                mMetaData.Clear();
+                string attributeKey = null;
+                string attributeValue = null;
+                uint attributeCount = MatchMakingHelper.GetLobbyAttributeCount(lobbyDetails, this.LobbyId);
+                for (uint iAttribute = 0; iAttribute < attributeCount; iAttribute++)
                 {
-                    // Keys are lower-cased so they match the lower-case system keys in
-                    // ReadMetaData.
-                    attributeKey = lobbyAttribute.Data.Key.ToLower(); // All attributeKeys should be lower-case so SearchParameters can match up
-                    attributeValue = lobbyAttribute.Data.Value.AsUtf8;
-
-                    if (!ReadMetaData(attributeKey, attributeValue))
+                    global::Epic.OnlineServices.Lobby.Attribute lobbyAttribute = new global::Epic.OnlineServices.Lobby.Attribute();
+                    if (MatchMakingHelper.GetLobbyAttributeByIndex(lobbyDetails, this.LobbyId, iAttribute, out lobbyAttribute))
                     {
-                        mMetaData[attributeKey] = attributeValue;
+                        // Keys are lower-cased so they match the lower-case system keys in
+                        // ReadMetaData.
+                        attributeKey = lobbyAttribute.Data.Key.ToLower(); // All attributeKeys should be lower-case so SearchParameters can match up
+                        attributeValue = lobbyAttribute.Data.Value.AsUtf8;
+
+                        if (!ReadMetaData(attributeKey, attributeValue))
+                        {
+                            mMetaData[attributeKey] = attributeValue;
+                        }
                     }
                 }
             }
@@ -587,7 +590,10 @@ namespace Systems.Online.Epic.MatchMaking
             // A missing key makes TryGetValue write null to Value, so the caller gets null rather
             // than the empty string.
             string Value = string.Empty;
-            mMetaData.TryGetValue(key, out Value);
+            lock (mLockObject)
+            {
+                mMetaData.TryGetValue(key, out Value);
+            }
             return Value;
         }
 
