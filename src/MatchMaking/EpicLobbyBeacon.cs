@@ -371,6 +371,7 @@ namespace Systems.Online.Epic.MatchMaking
             if (!MatchMakingHelper.GetLobbyDetails(LobbyId, out lobbyDetailHandle)
                 || !MatchMakingHelper.GetLobbyDetailsInfo(LobbyId, out lobbyDetailInfo))
             {
+                MatchMakingHelper.ReleaseLobbyDetails(lobbyDetailHandle);
                 return;
             }
 
@@ -486,6 +487,8 @@ namespace Systems.Online.Epic.MatchMaking
                     return true;
                 case kHostNameKey:
                     HostPlayerName = value;
+                    return true;
+                case kLobbyJoinable:
                     return true;
                 default:
                     return false;
