@@ -138,8 +138,8 @@ namespace Systems.Online.Epic.MatchMaking
         }
 
         /// <summary>
-        /// On success the caller owns lobbyModification. The setters below release it only after
-        /// queuing UpdateLobby.
+        /// On success the caller owns lobbyModification. The setters below release it on every path,
+        /// after queuing UpdateLobby when they send one.
         /// </summary>
         public bool GetLobbyModification(string lobbyId, out Clobby.LobbyModification lobbyModification)
         {
@@ -358,7 +358,7 @@ namespace Systems.Online.Epic.MatchMaking
 
             // Skips the network update when the value already matches. This takes a second details
             // lookup for each call.
-            if(GetLobbyAttributeByKey(lobbyId, dataKey) == dataValue) { return; }
+            if(GetLobbyAttributeByKey(lobbyId, dataKey) == dataValue) { lobbyModification.Release(); return; }
 
             var removeAttributeOptions = new Clobby.LobbyModificationRemoveAttributeOptions();
             removeAttributeOptions.Key = dataKey;
@@ -386,9 +386,9 @@ namespace Systems.Online.Epic.MatchMaking
                 // The update is asynchronous. The string is only client data passed back to
                 // OnUpdateLobby, which ignores the result.
                 LobbyInterfaceHandle.UpdateLobby(updateOptions, "SetLobbyAttribute", OnUpdateLobby);
-                
-                lobbyModification.Release();
             }
+
+            lobbyModification.Release();
         }
 
         private void OnUpdateLobby(Clobby.UpdateLobbyCallbackInfo callbackInfo)
@@ -426,9 +426,9 @@ namespace Systems.Online.Epic.MatchMaking
                 updateOptions.LobbyModificationHandle = lobbyModification;
 
                 LobbyInterfaceHandle.UpdateLobby(updateOptions, "SetLobbyMemberAttribute", OnUpdateLobby);
-
-                lobbyModification.Release();
             }
+
+            lobbyModification.Release();
         }
 
         public void SetLobbyMaxMembers(string lobbyId, uint maxMembers)
@@ -445,9 +445,9 @@ namespace Systems.Online.Epic.MatchMaking
                 updateOptions.LobbyModificationHandle = lobbyModification;
 
                 LobbyInterfaceHandle.UpdateLobby(updateOptions, "SetLobbyMaxMembers", OnUpdateLobby);
-
-                lobbyModification.Release();
             }
+
+            lobbyModification.Release();
         }
 
         public void SetLobbyPermissionLevel(string lobbyId, Clobby.LobbyPermissionLevel permissionLevel)
@@ -464,9 +464,9 @@ namespace Systems.Online.Epic.MatchMaking
                 updateOptions.LobbyModificationHandle = lobbyModification;
 
                 LobbyInterfaceHandle.UpdateLobby(updateOptions, "SetLobbyPermissionLevel", OnUpdateLobby);
-
-                lobbyModification.Release();
             }
+
+            lobbyModification.Release();
         }
 
         public void SetSearchMaxResults(Clobby.LobbySearch lobbySearch, uint maxResults)
