@@ -136,11 +136,12 @@ namespace Systems.Online.Epic
         private void InternalShutdown()
         {
             // Platform is released only once. Nulling it stops InternalUpdate from ticking a
-            // released handle.
+            // released handle, and clearing mIsInitialized makes the next Start create a new one.
             if (mIsInitialized && Platform != null)
             {
                 Platform.Release();
                 Platform = null;
+                mIsInitialized = false;
             }
 
             IsAlive = false;

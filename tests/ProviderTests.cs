@@ -18,6 +18,12 @@ namespace Systems.Online.Epic.Tests
             provider.Shutdown();
             Assert.False(provider.Ready);
             Assert.Null(provider.Runner.Platform);
+
+            // A request after the shutdown starts the runner again, with a new platform.
+            Assert.True(provider.Storage.DownloadStorageObject(null, "none", ".").Execute());
+            Assert.True(provider.Ready);
+            Assert.NotNull(provider.Runner.Platform);
+            provider.Runner.Stop();
         }
     }
 }
