@@ -168,7 +168,12 @@ namespace Systems.Online.Epic
                 mActiveTasks.Add(new KeyValuePair<EpicTask, Stopwatch>(newTask, sw));
 
                 sw.Restart();
-                newTask.EpicState = EpicTask.eEpicState.Activate;
+                // A request terminated while it was queued is not started; the sweep below
+                // finishes it.
+                if (newTask.EpicState == EpicTask.eEpicState.Enqueue)
+                {
+                    newTask.EpicState = EpicTask.eEpicState.Activate;
+                }
             }
 
             if (Platform != null)

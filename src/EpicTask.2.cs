@@ -95,10 +95,15 @@ namespace Systems.Online.Epic
             {
                 return false;
             }
-            // Sets the field directly without the Status setter, so StateChanged listeners are not
-            // told about the cancellation. EpicState is also left unchanged.
+            // StateChanged listeners are told about the cancellation. A queued or pending task
+            // moves to ResultError, so the runner finishes it on its next update without starting
+            // or polling it again.
             mTaskError = EpicError.CancelledErr;
-            mTaskState = RequestStatus.Failed;
+            Status = RequestStatus.Failed;
+            if (EpicState == eEpicState.Enqueue || EpicState == eEpicState.PendingResult)
+            {
+                EpicState = eEpicState.ResultError;
+            }
 
             return true;
         }

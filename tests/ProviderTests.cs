@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using Carbon.Online;
+using Host;
 using Systems.Online.Epic;
 using Xunit;
 
@@ -24,6 +26,29 @@ namespace Systems.Online.Epic.Tests
             Assert.True(provider.Ready);
             Assert.NotNull(provider.Runner.Platform);
             provider.Runner.Stop();
+        }
+
+        [Fact]
+        public void TerminatedRequestsTellTheirListenersAndLeaveTheRunner()
+        {
+            // Downloads wait for a signed-in user, so without one they stay pending.
+            var player = new Player("task-terminate");
+            var statuses = new List<RequestStatus>();
+            IRequest queued = player.Services.Storage.DownloadStorageObject(null, "none", ".");
+            IRequest pending = player.Services.Storage.DownloadStorageObject(null, "none", ".");
+            foreach (IRequest request in new[] { queued, pending })
+            {
+                request.StateChanged += (r, status) => statuses.Add(status);
+                request.Execute();
+            }
+            Assert.True(queued.Terminate());
+            player.Until(() => ((EpicTask)pending).EpicState == EpicTask.eEpicState.PendingResult, 5);
+            Assert.True(pending.Terminate());
+
+            Assert.True(player.Until(() => ((EpicTask)queued).EpicState == EpicTask.eEpicState.FinalizeState && ((EpicTask)pending).EpicState == EpicTask.eEpicState.FinalizeState, 5));
+            Assert.Equal(new[] { RequestStatus.InProgress, RequestStatus.InProgress, RequestStatus.Failed, RequestStatus.Failed }, statuses);
+            Assert.Equal(ErrorReason.UserCancellation, pending.Error.Reason);
+            player.Services.Shutdown();
         }
     }
 }
