@@ -4,8 +4,11 @@ using System.Linq;
 using System.Threading;
 using Carbon.Core.IO.Streams;
 using Carbon.Network;
+using Epic.OnlineServices;
 using Epic.OnlineServices.P2P;
 using Host;
+using Systems.Online.Epic.Authentication;
+using Systems.Online.Epic.Network;
 using Xunit;
 
 namespace Systems.Online.Epic.Tests
@@ -89,6 +92,51 @@ namespace Systems.Online.Epic.Tests
                 Assert.True(b.Until(() => texts.Count == sent.Count, 10));
                 Assert.Equal(sent, texts);
                 steps.Reach(2);
+            });
+        }
+
+        [Fact]
+        public void WaitingPacketsOutliveAFlushAndEachChannelIsPutBackTogetherApart()
+        {
+            var text = new string('g', 2000);
+            Pair("p2p-channels", (a, b, steps) =>
+            {
+                steps.Wait(a, 1);
+                a.Services.Networking.SessionManager.OpenConnection(b);
+                a.Services.Networking.SessionManager.SendMessage(b, new TextMessage { Text = text });
+                ((EpicTransportLayer)a.Services.Networking.TransportLayer).SendInLobbyData(new byte[] { 0 }, 1, b);
+                a.Tick();
+                steps.Reach(2);
+                steps.Wait(a, 3);
+            }, (b, a, steps) =>
+            {
+                var texts = Receive(b);
+                var lobby = new List<byte[]>();
+                ((EpicTransportLayer)b.Services.Networking.TransportLayer).LobbyDataReceived += (data, n, peer) => lobby.Add(data.Take(n).ToArray());
+                steps.Reach(1);
+                Assert.True(SpinWait.SpinUntil(() => steps.Reached(2), 10000));
+                // A flush only sends: A's packets are still waiting after it.
+                b.Services.Networking.TransportLayer.Flush();
+
+                // Over the network each channel keeps only its own order: the lobby packet can come
+                // before the game message's last piece. Both arrive again from A in that order.
+                P2PInterface p2p = b.Services.Runner.Platform.GetP2PInterface();
+                ProductUserId self = ((AuthenticationService)b.Services.Authentication).productUserId;
+                var packets = new List<(byte Channel, byte[] Data)>();
+                while (p2p.ReceivePacket(new ReceivePacketOptions { LocalUserId = self, MaxDataSizeBytes = 2048 }, out _, out _, out byte channel, out byte[] data) == Result.Success)
+                    packets.Add((channel, data));
+                Assert.NotEmpty(packets);
+                var lobbyPacket = packets.Last();
+                Assert.Equal(1, lobbyPacket.Channel);
+                packets.Insert(packets.Count - 2, lobbyPacket);
+                packets.RemoveAt(packets.Count - 1);
+                a.GetStringIDs(out string sender);
+                foreach (var (channel, data) in packets)
+                    p2p.SendPacket(new SendPacketOptions { LocalUserId = ProductUserId.FromString(sender), RemoteUserId = self, SocketId = new SocketId { SocketName = EpicTransportLayer.EOSSocketName }, Channel = channel, Data = data, DataLength = (uint)data.Length });
+
+                Assert.True(b.Until(() => texts.Count > 0 && lobby.Any(l => l.SequenceEqual(new byte[] { 0 })), 10));
+                Assert.Equal(new[] { text }, texts);
+                steps.Reach(3);
             });
         }
 

@@ -27,6 +27,8 @@ namespace Systems.Online.Epic.Network
             public string DisplayName;
             public byte[] Buffer;
             public ushort totalLength;
+            // Puts the lobby channel's packets back together apart from the game channel's.
+            public PlayerData LobbyChannel;
 
             /// <summary>
             /// Appends length bytes at the current end; the buffer is made on first use and Clear

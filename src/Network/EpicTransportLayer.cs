@@ -253,7 +253,8 @@ namespace Systems.Online.Epic.Network
 
             using (mNetworkProfiler.StartSample(2, "MessageParsing", true))
             {
-                while (GetNextReceivedPacketSize(out bytesAvailable) && bytesAvailable != 0)
+                // A flush only sends: waiting packets stay with EOS until the next Update.
+                while (!mFlushing && GetNextReceivedPacketSize(out bytesAvailable) && bytesAvailable != 0)
                 {
                     // default channel is 0
                     mP2PInterface.ReceivePacket(options, out packetSender, out socketId, out channel, out mP2PBuffer);
@@ -271,7 +272,7 @@ namespace Systems.Online.Epic.Network
                         // since it's Tcp based control flow in Cath2
                         // we can use a buffer to store it until it's complete
                         // otherwise, the game will crash since game will receive bytes stream with direction
-                        OnDataStream(id, mP2PBuffer, Convert.ToUInt16(bytesAvailable), out byte[] finalData, out int finalLength);
+                        OnDataStream(id, channel, mP2PBuffer, Convert.ToUInt16(bytesAvailable), out byte[] finalData, out int finalLength);
                         if (finalData != null && finalLength != 0)
                         {
                             if (channel == 0)
@@ -296,7 +297,7 @@ namespace Systems.Online.Epic.Network
 
         // This function will store data until it's valid to pop out as a bundle package
         // Since EOS may crack the original message apart
-        private void OnDataStream(string productId, byte[] data, ushort length, out byte[] finalData, out int finalLength)
+        private void OnDataStream(string productId, byte channel, byte[] data, ushort length, out byte[] finalData, out int finalLength)
         {
             finalData = null;
             finalLength = 0;
@@ -305,6 +306,13 @@ namespace Systems.Online.Epic.Network
             {
                 Log.Error(Log.Channel.Network, "[EOS]Can't found target player for data stream");
                 return;
+            }
+
+            // The lobby channel has a buffer of its own, so its packets never mix with the pieces
+            // of a game message.
+            if (channel == 1)
+            {
+                source = source.LobbyChannel ?? (source.LobbyChannel = new EpicPlayerIDManager.PlayerData());
             }
 
             source.StreamIntoPlayerBuffer(data, length);
