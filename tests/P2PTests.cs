@@ -96,6 +96,40 @@ namespace Systems.Online.Epic.Tests
         }
 
         [Fact]
+        public void SmallAndLargeMessagesSentFromTwoThreadsArriveWhole()
+        {
+            var large = new string('l', 3000);
+            int smallSent = 0;
+            Pair("p2p-threads", (a, b, steps) =>
+            {
+                ISessionConnectionManager session = a.Services.Networking.SessionManager;
+                steps.Wait(a, 1);
+                session.OpenConnection(b);
+                // Small messages go out from another thread the whole time the large ones are cut up.
+                bool done = false;
+                var sending = new ManualResetEventSlim();
+                var small = new Thread(() => { while (!Volatile.Read(ref done)) { session.SendMessage(b, new TextMessage { Text = "s" }); smallSent++; sending.Set(); } });
+                small.Start();
+                sending.Wait();
+                for (int i = 0; i < 1000; i++)
+                    Assert.True(session.SendMessage(b, new TextMessage { Text = large }));
+                Volatile.Write(ref done, true);
+                small.Join();
+                steps.Reach(2);
+                steps.Wait(a, 3);
+            }, (b, a, steps) =>
+            {
+                var texts = Receive(b);
+                steps.Reach(1);
+                steps.Wait(b, 2);
+                b.Until(() => texts.Count == 1000 + smallSent, 10);
+                Assert.Equal(1000, texts.Count(t => t == large));
+                Assert.Equal(smallSent, texts.Count(t => t == "s"));
+                steps.Reach(3);
+            });
+        }
+
+        [Fact]
         public void WaitingPacketsOutliveAFlushAndEachChannelIsPutBackTogetherApart()
         {
             var text = new string('g', 2000);

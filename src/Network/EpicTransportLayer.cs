@@ -137,10 +137,14 @@ namespace Systems.Online.Epic.Network
 
             BundlePackets(ref data, ref sendByteSize);
 
-            // If this package is too large, send it in pieces
+            // If this package is too large, send it in pieces. Both paths take the lock, so a small
+            // packet never lands between the pieces of a large one.
             if (sendByteSize <= 1170)
             {
-                CreateSendPacketCommand(data, sendByteSize, peer, channel);
+                lock (mLockObject)
+                {
+                    CreateSendPacketCommand(data, sendByteSize, peer, channel);
+                }
             }
             else
             {
