@@ -76,8 +76,9 @@ namespace Systems.Online.Epic.Tests
         public void MessagesLargerThanOnePacketArePutBackTogether()
         {
             // Each message is its text plus 8 bytes (type, string length, transport length): one
-            // full packet, one byte over, two full packets and one byte over, and several packets.
-            var sent = new[] { 1162, 1163, 2333, 4000 }.Select(n => string.Concat(Enumerable.Range(0, n).Select(i => (char)('a' + i % 26)))).ToList();
+            // full packet, one byte over, two full packets and one byte over, several packets, and
+            // more than the receiver's first buffer holds.
+            var sent = new[] { 1162, 1163, 2333, 4000, 5000 }.Select(n => string.Concat(Enumerable.Range(0, n).Select(i => (char)('a' + i % 26)))).ToList();
             Pair("p2p-split", (a, b, steps) =>
             {
                 steps.Wait(a, 1);

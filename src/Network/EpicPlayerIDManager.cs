@@ -13,7 +13,7 @@ namespace Systems.Online.Epic.Network
     sealed class EpicPlayerIDManager : NetworkPlayerIDManager
     {
         /// <summary>
-        /// Size of each player's packet buffer; incoming data must fit in it in total.
+        /// First size of each player's packet buffer; it grows when a message needs more.
         /// </summary>
         const short PlayerPacketBufferSize = 4096;
 
@@ -31,8 +31,8 @@ namespace Systems.Online.Epic.Network
             public PlayerData LobbyChannel;
 
             /// <summary>
-            /// Appends length bytes at the current end; the buffer is made on first use and Clear
-            /// only resets the length, so the buffer is reused.
+            /// Appends length bytes at the current end; the buffer is made on first use, grows when
+            /// the bytes don't fit, and Clear only resets the length, so the buffer is reused.
             /// </summary>
             public void StreamIntoPlayerBuffer(byte[] data, ushort length)
             {
@@ -40,6 +40,10 @@ namespace Systems.Online.Epic.Network
                 {
                     Buffer = new byte[PlayerPacketBufferSize];
                     totalLength = 0;
+                }
+                if (totalLength + length > Buffer.Length)
+                {
+                    System.Array.Resize(ref Buffer, totalLength + length);
                 }
 
                 System.Array.Copy(data, 0, Buffer, totalLength, length);
