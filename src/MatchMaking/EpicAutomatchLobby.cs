@@ -55,9 +55,8 @@ namespace Systems.Online.Epic.MatchMaking
         {
             get
             {
-                if (mMetaData.TryGetValue(kMigrationLobbyNoKey, out string value))
-                    return value;
-                return string.Empty;
+                // Read through GetMetaDataItem, under the metadata lock.
+                return GetMetaDataItem(kMigrationLobbyNoKey) ?? string.Empty;
             }
             set
             {
