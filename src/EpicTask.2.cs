@@ -95,12 +95,12 @@ namespace Systems.Online.Epic
             {
                 return false;
             }
-            // StateChanged listeners are told about the cancellation. A queued or pending task
-            // moves to ResultError, so the runner finishes it on its next update without starting
-            // or polling it again.
+            // StateChanged listeners are told about the cancellation. A queued task moves to
+            // ResultError, so the runner finishes it without starting it; a pending one ends on
+            // its own answer, and its handler may act on the cancellation while it polls.
             mTaskError = EpicError.CancelledErr;
             Status = RequestStatus.Failed;
-            if (EpicState == eEpicState.Enqueue || EpicState == eEpicState.PendingResult)
+            if (EpicState == eEpicState.Enqueue)
             {
                 EpicState = eEpicState.ResultError;
             }

@@ -29,7 +29,7 @@ namespace Systems.Online.Epic.Tests
         }
 
         [Fact]
-        public void TerminatedRequestsTellTheirListenersAndLeaveTheRunner()
+        public void TerminatedRequestsTellTheirListenersAndAQueuedOneIsNotStarted()
         {
             // Downloads wait for a signed-in user, so without one they stay pending.
             var player = new Player("task-terminate");
@@ -44,10 +44,11 @@ namespace Systems.Online.Epic.Tests
             Assert.True(queued.Terminate());
             player.Until(() => ((EpicTask)pending).EpicState == EpicTask.eEpicState.PendingResult, 5);
             Assert.True(pending.Terminate());
-
-            Assert.True(player.Until(() => ((EpicTask)queued).EpicState == EpicTask.eEpicState.FinalizeState && ((EpicTask)pending).EpicState == EpicTask.eEpicState.FinalizeState, 5));
             Assert.Equal(new[] { RequestStatus.InProgress, RequestStatus.InProgress, RequestStatus.Failed, RequestStatus.Failed }, statuses);
             Assert.Equal(ErrorReason.UserCancellation, pending.Error.Reason);
+
+            Assert.True(player.Until(() => ((EpicTask)queued).EpicState == EpicTask.eEpicState.FinalizeState, 5));
+            Assert.Equal(4, statuses.Count);
             player.Services.Shutdown();
         }
     }
