@@ -34,7 +34,7 @@ namespace Systems.Online.Epic
             Message = "Request timed out."
         };
 
-        public static EpicError FeatureUnvailableErr = new EpicError()
+        public static EpicError FeatureUnavailableErr = new EpicError()
         {
             Reason = Carbon.Online.ErrorReason.ServiceUnavailable,
             ErrorCode = 0,

@@ -22,7 +22,7 @@ namespace Systems.Online.Epic
                 return false;
             }
 
-            mTaskError = EpicError.FeatureUnvailableErr;
+            mTaskError = EpicError.FeatureUnavailableErr;
             Status = RequestStatus.Failed;
             return true;
         }

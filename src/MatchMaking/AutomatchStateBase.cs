@@ -101,10 +101,10 @@ namespace Systems.Online.Epic.MatchMaking
         /// playlist "5" (binary 101) enables modes 0 and 2. Returns the first enabled mode that
         /// matches the local team's player count, or null if the playlist is not a number.
         /// </summary>
-        protected GameModeSearchAttribute SatisfiedGameMode(out uint satsifiedBitmask)
+        protected GameModeSearchAttribute SatisfiedGameMode(out uint satisfiedBitmask)
         {
             int satisfiedBitCount = 0;
-            satsifiedBitmask = 0;
+            satisfiedBitmask = 0;
 
             if (!uint.TryParse(mAutomatchLobby.Playlist, out uint currentPlaylistBitmask))
             {
@@ -125,13 +125,13 @@ namespace Systems.Online.Epic.MatchMaking
                     // Immediately choose the override if it is valid
                     if (teamSizeOverride == currentMaxTeamSize)
                     {
-                        satsifiedBitmask = gameModeBit;
+                        satisfiedBitmask = gameModeBit;
                         return gameModeSearchAttribute;
                     }
                     // Otherwise default to the team size of the playlist
                     else if (gameModeSearchAttribute.TeamSize == currentMaxTeamSize)
                     {
-                        satsifiedBitmask = gameModeBit;
+                        satisfiedBitmask = gameModeBit;
                         return gameModeSearchAttribute;
                     }
                 }

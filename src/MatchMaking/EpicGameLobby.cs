@@ -693,11 +693,11 @@ namespace Systems.Online.Epic.MatchMaking
                 }
                 private set
                 {
-                    // Only a changed name is pushed. UpdateSingleLocalMemeberAttribute then writes
+                    // Only a changed name is pushed. UpdateSingleLocalMemberAttribute then writes
                     // it only for the local player and only when non-empty.
                     if (mDisplayName != value)
                     {
-                        UpdateSingleLocalMemeberAttribute(kMemberDisplayName, value);
+                        UpdateSingleLocalMemberAttribute(kMemberDisplayName, value);
                         mDisplayName = value;
                     }
                 }
@@ -719,7 +719,7 @@ namespace Systems.Online.Epic.MatchMaking
                     // remote members, whose team comes from the service.
                     if (mTeamID != value)
                     {
-                        UpdateSingleLocalMemeberAttribute(kMemberTeamID, value.ToString());
+                        UpdateSingleLocalMemberAttribute(kMemberTeamID, value.ToString());
                         mTeamID = value;
                     }
                 }
@@ -795,7 +795,7 @@ namespace Systems.Online.Epic.MatchMaking
             /// </summary>
             /// <param name="dataKey"></param>
             /// <param name="dataValue"></param>
-            private void UpdateSingleLocalMemeberAttribute(string dataKey, string dataValue)
+            private void UpdateSingleLocalMemberAttribute(string dataKey, string dataValue)
             {
                 // Empty or null values are never sent, and remote members never write attributes
                 // for others.

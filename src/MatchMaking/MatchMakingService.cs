@@ -89,8 +89,8 @@ namespace Systems.Online.Epic.MatchMaking
         {
             // The game mode table is built on the first automatch after start or Stop and needs both
             // bound services.
-            IntializeGameModeSearchAttributes();
-            return new AutomatchTask(NetworkService, MatchMakingHelper, automatchConfig, createSession, OnAutmatchStateMachineUpdate, mGameModeSearchAttributes, localMMRStats);
+            InitializeGameModeSearchAttributes();
+            return new AutomatchTask(NetworkService, MatchMakingHelper, automatchConfig, createSession, OnAutomatchStateMachineUpdate, mGameModeSearchAttributes, localMMRStats);
         }
 
         public IRequest<ILobbySession> FindLobby(int build, string playlistId, IEnumerable<LobbyFilter> lobbyFilters)
@@ -202,7 +202,7 @@ namespace Systems.Online.Epic.MatchMaking
             return new UnimplementedTask<EmptyResponse>();
         }
 
-        void OnAutmatchStateMachineUpdate(AutomatchState newAutomatchState, EpicAutomatchLobby automatchLobby)
+        void OnAutomatchStateMachineUpdate(AutomatchState newAutomatchState, EpicAutomatchLobby automatchLobby)
         {
             lock (mLockObject)
             {
@@ -243,7 +243,7 @@ namespace Systems.Online.Epic.MatchMaking
 
         IDictionary<GameModeSearchAttribute, Suid[]> mGameModeSearchAttributes;
 
-        void IntializeGameModeSearchAttributes()
+        void InitializeGameModeSearchAttributes()
         {
             if (mGameModeSearchAttributes != null)
             {

@@ -24,7 +24,7 @@ namespace Systems.Online.Epic.MatchMaking
             base.OnEnter();
         }
 
-        protected override void TransitiontoWaitState()
+        protected override void TransitionToWaitState()
         {
             TransitionTo(new WaitingForAlliesAutomatchState(mAutomatchLobby));
         }

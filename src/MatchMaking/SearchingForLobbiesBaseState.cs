@@ -120,7 +120,7 @@ namespace Systems.Online.Epic.MatchMaking
         /// <summary>
         /// Transitions to the waiting state when no lobby was found
         /// </summary>
-        protected abstract void TransitiontoWaitState();
+        protected abstract void TransitionToWaitState();
         #endregion
 
         #region Lobby Search
@@ -185,7 +185,7 @@ namespace Systems.Online.Epic.MatchMaking
             }
 
             // Evaluate!
-            EvaluatedReturnedLobbies(mPotentialLobbiesBuffer);
+            EvaluateReturnedLobbies(mPotentialLobbiesBuffer);
         }
         #endregion
 
@@ -193,7 +193,7 @@ namespace Systems.Online.Epic.MatchMaking
         /// <summary>
         /// Evaluate the lobbies that were returned
         /// </summary>
-        private void EvaluatedReturnedLobbies(List<IAutomatchLobby> lobbies)
+        private void EvaluateReturnedLobbies(List<IAutomatchLobby> lobbies)
         {
             List<IAutomatchLobby> validLobbies = new(lobbies.Count);
 
@@ -216,7 +216,7 @@ namespace Systems.Online.Epic.MatchMaking
             }
             else
             {
-                TransitiontoWaitState();
+                TransitionToWaitState();
             }
         }
 

@@ -55,7 +55,7 @@ namespace Systems.Online.Epic.MatchMaking
         /// <summary>
         /// Waits for opponents when no lobby was found
         /// </summary>
-        protected override void TransitiontoWaitState()
+        protected override void TransitionToWaitState()
         {
             // Nothing suitable was found, so the party waits a random time before searching for
             // opponents again.

@@ -120,7 +120,7 @@ namespace Systems.Online.Epic.Network
     {
         public SendPacketOptions mPacketOption { get; set; }
         public NetworkPlayerID mPeerId { get; set; }
-        public void Execuate(P2PInterface p2pInterface)
+        public void Execute(P2PInterface p2pInterface)
         {
             string idString;
             mPeerId.GetStringIDs(out idString);

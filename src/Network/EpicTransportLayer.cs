@@ -229,7 +229,7 @@ namespace Systems.Online.Epic.Network
                 P2PSendPacketCommand command = null;
                 while (mSendPacketOptions.TryDequeue(out command))
                 {
-                    command.Execuate(mP2PInterface);
+                    command.Execute(mP2PInterface);
                     // Return to pool
                     ArrayPool<byte>.Shared.Return(command.mPacketOption.Data);
                     sSendMsgOptionPool.Return(command.mPacketOption);

@@ -106,13 +106,13 @@ namespace Systems.Online.Epic.Statistics
         private IEnumerable<StatisticAttribute> mStatisticAttributes;
         private Dictionary<string, string> mRefIdToOnlineNameLookup;
         private Authentication.AuthenticationService mAuthService;
-        private bool isFirstRetrived;
+        private bool isFirstRetrieved;
 
         public StatisticsService(EpicRunner runner, Authentication.AuthenticationService authService) : base(runner, "statistics")
         {
             mChangedStatistics = new Queue<IPlayerStatistics>();
             mAuthService = authService;
-            isFirstRetrived = true;
+            isFirstRetrieved = true;
             mRefIdToOnlineNameLookup = new Dictionary<string, string>();
         }
 
@@ -149,7 +149,7 @@ namespace Systems.Online.Epic.Statistics
 
         public IRequest<IPlayerStatistics> RetrievePlayerStats()
         {
-            return new GetPlayerStatsTask(Runner, mAuthService, mStatisticAttributes, OnPlayerStatsRetrived);
+            return new GetPlayerStatsTask(Runner, mAuthService, mStatisticAttributes, OnPlayerStatsRetrieved);
         }
 
         public string GetLeaderboardID(RankMatchRegion matchRegion, RankMatchType matchType)
@@ -183,18 +183,18 @@ namespace Systems.Online.Epic.Statistics
             return null;
         }
 
-        private void OnPlayerStatsRetrived(EpicPlayerStatistics stats, bool isSuccess)
+        private void OnPlayerStatsRetrieved(EpicPlayerStatistics stats, bool isSuccess)
         {
             // After the first retrieval, a failed one is ignored; the first is loaded even on
             // failure, so the game always receives initial values.
-            if (!isSuccess && !isFirstRetrived)
+            if (!isSuccess && !isFirstRetrieved)
             {
                 return;
             }
 
             stats.Load(mAuthService.productUserId);
             mChangedStatistics.Enqueue(stats);
-            isFirstRetrived = false;
+            isFirstRetrieved = false;
         }
 
         public IRequest<EmptyResponse> UpdatePlayerStats(IEnumerable<IStatistic> statUpdates)

@@ -212,7 +212,7 @@ namespace Systems.Online.Epic.MatchMaking.Tasks
         private void OnMatchmakingError()
         {
             // Every state machine failure is reported as this one error code.
-            mTaskError = EpicError.FeatureUnvailableErr;
+            mTaskError = EpicError.FeatureUnavailableErr;
             EpicState = eEpicState.ResultError;
         }
 

@@ -18,7 +18,7 @@ namespace Systems.Online.Epic.Statistics.Tasks
         private readonly EpicRunner mRunner;
         private readonly Authentication.AuthenticationService mAuthService;
         private readonly IEnumerable<StatisticAttribute> mStatisticAttributes;
-        private readonly Action<EpicPlayerStatistics, bool> mOnEpicStatsRetrived;
+        private readonly Action<EpicPlayerStatistics, bool> mOnEpicStatsRetrieved;
         enum eSubTask
         {
             None,
@@ -27,12 +27,12 @@ namespace Systems.Online.Epic.Statistics.Tasks
         }
         private eSubTask mCurTask;
 
-        public GetPlayerStatsTask(EpicRunner runner, Authentication.AuthenticationService authService, IEnumerable<StatisticAttribute> statisticAttributes, Action<EpicPlayerStatistics, bool> onStatsRetrived) : base(null)
+        public GetPlayerStatsTask(EpicRunner runner, Authentication.AuthenticationService authService, IEnumerable<StatisticAttribute> statisticAttributes, Action<EpicPlayerStatistics, bool> onStatsRetrieved) : base(null)
         {
             mRunner = runner;
             mEpicStateHandler = OnEpicStateChanged;
             mStatisticAttributes = statisticAttributes;
-            mOnEpicStatsRetrived = onStatsRetrived;
+            mOnEpicStatsRetrieved = onStatsRetrieved;
             mCurTask = eSubTask.None;
             mAuthService = authService;
         }
@@ -119,12 +119,12 @@ namespace Systems.Online.Epic.Statistics.Tasks
         {
             if (mTaskError != null)
             {
-                mOnEpicStatsRetrived(mStatistics, false);
+                mOnEpicStatsRetrieved(mStatistics, false);
                 Status = RequestStatus.Error;
             }
             else
             {
-                mOnEpicStatsRetrived(mStatistics, true);
+                mOnEpicStatsRetrieved(mStatistics, true);
                 Status = RequestStatus.Success;
             }
         }

@@ -202,7 +202,7 @@ namespace Systems.Online.Epic.Storage.Tasks
                         }
                         else
                         {
-                            mTaskError = EpicError.FeatureUnvailableErr;
+                            mTaskError = EpicError.FeatureUnavailableErr;
                         }
 
                         EpicState = eEpicState.ResultError;
