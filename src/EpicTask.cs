@@ -6,7 +6,7 @@ namespace Systems.Online.Epic
     // The runner calls Tick () for different states, and those tick calls end up calling our overridden Tick here
     internal abstract class EpicTask
     {
-        private eEpicState mStatus;
+        private eEpicState mEpicState;
         protected float mTaskTimeout;
         public float TaskTimeout
         {
@@ -22,17 +22,17 @@ namespace Systems.Online.Epic
         {
             get
             {
-                return mStatus;
+                return mEpicState;
             }
             set
             {
                 // Setting the same state again does nothing, so a handler can assign its current
                 // state without re-entering itself.
-                if (mStatus != value)
+                if (mEpicState != value)
                 {
-                    eEpicState oldState = mStatus;
-                    mStatus = value;
-                    this.OnStateTransition(oldState, mStatus);
+                    eEpicState oldState = mEpicState;
+                    mEpicState = value;
+                    this.OnStateTransition(oldState, mEpicState);
                 }
             }
         }

@@ -18,8 +18,8 @@ namespace Systems.Online.Epic.Authentication
     /// </summary>
     class AuthenticationService : ServiceProxy, IAuthenticationService
     {
-        public mOnAuthenticationTaskFinishCallBack mOnAuthenticationTaskFinish;
-        public delegate void mOnAuthenticationTaskFinishCallBack(AuthenticationService authenticationService);
+        public OnAuthenticationTaskFinishCallBack mOnAuthenticationTaskFinish;
+        public delegate void OnAuthenticationTaskFinishCallBack(AuthenticationService authenticationService);
 
         public EpicAccountId accountId { get; private set; }
         public ProductUserId productUserId { get; private set; }

@@ -103,7 +103,7 @@ namespace Systems.Online.Epic.MatchMaking
         /// </summary>
         protected GameModeSearchAttribute SatisfiedGameMode(out uint satisfiedBitmask)
         {
-            int satisfiedBitCount = 0;
+            int gameModeBitIndex = 0;
             satisfiedBitmask = 0;
 
             if (!uint.TryParse(mAutomatchLobby.Playlist, out uint currentPlaylistBitmask))
@@ -115,28 +115,28 @@ namespace Systems.Online.Epic.MatchMaking
             {
                 // The shift is a signed int, so a 32nd mode would land on the sign bit, and the
                 // shift count wraps after that.
-                uint gameModeBit = (uint)(1 << satisfiedBitCount);
+                uint gameModeBit = (uint)(1 << gameModeBitIndex);
 
                 if ((gameModeBit & currentPlaylistBitmask) != 0)
                 {
                     int teamSizeOverride = sMaxAutomatchTeamSizeOverride.Value;
-                    int currentMaxTeamSize = mAutomatchLobby.TeamInfo[mAutomatchLobby.LocalTeamID].PlayerCount;
+                    int currentTeamSize = mAutomatchLobby.TeamInfo[mAutomatchLobby.LocalTeamID].PlayerCount;
 
                     // Immediately choose the override if it is valid
-                    if (teamSizeOverride == currentMaxTeamSize)
+                    if (teamSizeOverride == currentTeamSize)
                     {
                         satisfiedBitmask = gameModeBit;
                         return gameModeSearchAttribute;
                     }
                     // Otherwise default to the team size of the playlist
-                    else if (gameModeSearchAttribute.TeamSize == currentMaxTeamSize)
+                    else if (gameModeSearchAttribute.TeamSize == currentTeamSize)
                     {
                         satisfiedBitmask = gameModeBit;
                         return gameModeSearchAttribute;
                     }
                 }
 
-                ++satisfiedBitCount;
+                ++gameModeBitIndex;
             }
 
             return null;

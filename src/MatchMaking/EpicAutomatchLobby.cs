@@ -241,13 +241,13 @@ namespace Systems.Online.Epic.MatchMaking
         {
             get
             {
-                foreach (var e in mTeamInfo)
+                foreach (var team in mTeamInfo)
                 {
-                    foreach (var a in e.Members)
+                    foreach (var member in team.Members)
                     {
                         // In ranked matches a member also needs an MMR other than -1; in any match
                         // type an empty playlist means not initialised.
-                        if ((MatchType == MatchType.Ranked && a.Value.MMR == -1) || string.IsNullOrEmpty(a.Value.Playlist))
+                        if ((MatchType == MatchType.Ranked && member.Value.MMR == -1) || string.IsNullOrEmpty(member.Value.Playlist))
                         {
                             return false;
                         }

@@ -309,8 +309,8 @@ namespace Systems.Online.Epic.MatchMaking
         {
             // Members are read by index up to the service's current count. Indices whose lookup
             // fails are skipped, and members already present are refreshed rather than replaced.
-            uint maxMembers = MatchMakingHelper.GetMemberCount(LobbyID);
-            for (uint i = 0; i < maxMembers; ++i)
+            uint memberCount = MatchMakingHelper.GetMemberCount(LobbyID);
+            for (uint i = 0; i < memberCount; ++i)
             {
                 ProductUserId memberID = null;
 

@@ -21,7 +21,7 @@ namespace Systems.Online.Epic.MatchMaking
     {
         public INetworkService NetworkService { get; set; }
         public EpicProfileService ProfileService;
-        public AuthenticationService AuthentiService;
+        public AuthenticationService AuthenticationService;
         private readonly Dictionary<string, EpicGameLobby> mActiveLobbies;
         private bool mInGameplay;
         private AutomatchState mLocalAutomatchState;
@@ -46,7 +46,7 @@ namespace Systems.Online.Epic.MatchMaking
         {
             mActiveLobbies = new Dictionary<string, EpicGameLobby>();
             this.ProfileService = profileService;
-            this.AuthentiService = authenticationService;
+            this.AuthenticationService = authenticationService;
 
             MatchMakingHelper = new EpicOnlineMatchMakingHelper(runner, authenticationService);
             mInGameplay = false;

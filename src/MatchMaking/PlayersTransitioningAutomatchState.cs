@@ -34,11 +34,11 @@ namespace Systems.Online.Epic.MatchMaking
 
             AutomatchStateData automatchPendingData = CommonData;
 
-            foreach (KeyValuePair<string, bool> joinAttempt in automatchPendingData.PendingPlayerTransitions)
+            foreach (KeyValuePair<string, bool> pendingTransition in automatchPendingData.PendingPlayerTransitions)
             {
-                string memberNo = joinAttempt.Key;
+                string memberNo = pendingTransition.Key;
 
-                if (joinAttempt.Value)
+                if (pendingTransition.Value)
                 {
                     ProcessJoiningPlayer(memberNo);
                 }

@@ -384,14 +384,14 @@ namespace Systems.Online.Epic.MatchMaking
 
                 mAutomatchLobby.CurrentAutomatchStage++;
 
-                var LocalTeamID = mAutomatchLobby.TeamInfo[mAutomatchLobby.LocalTeamID];
+                var localTeamInfo = mAutomatchLobby.TeamInfo[mAutomatchLobby.LocalTeamID];
 
                 var isAggressive = IsAggressiveStageSearching;
 
                 // The bounds for an MMR of 0 are logged alongside the team's own so the fixed
                 // minimum widths can be seen by themselves.
                 DevLogger.LogInfo($"curr={mAutomatchLobby.CurrentAutomatchStage}, {GetCurrentStageMinimumMMR(0)} {GetCurrentStageMaximumMMR(0)}" +
-                    $"localMMR={LocalTeamID.MMR}, min={GetCurrentStageMinimumMMR(LocalTeamID.MMR)}, max={GetCurrentStageMaximumMMR(LocalTeamID.MMR)}, aggressive={isAggressive}");
+                    $"localMMR={localTeamInfo.MMR}, min={GetCurrentStageMinimumMMR(localTeamInfo.MMR)}, max={GetCurrentStageMaximumMMR(localTeamInfo.MMR)}, aggressive={isAggressive}");
             }
         }
         #endregion

@@ -32,13 +32,13 @@ namespace Systems.Online.Epic.MatchMaking
             mAutomatchLobby.JoinState = LobbyJoinableState.OpenToAll;
 
             // The playlist is only used when the satisfied game mode has not changed.
-            var shouldMatch = SatisfiedGameMode(out uint playlist);
+            var satisfiedGameMode = SatisfiedGameMode(out uint playlist);
 
             var commonData = CommonData;
 
             // Searching for opponents starts only when the same mode is satisfied on two entries
             // in a row; otherwise the new mode is stored and checked again on the next entry.
-            if (commonData.SatisfiedGameMode != null && shouldMatch != null && shouldMatch.ID == commonData.SatisfiedGameMode.ID)
+            if (commonData.SatisfiedGameMode != null && satisfiedGameMode != null && satisfiedGameMode.ID == commonData.SatisfiedGameMode.ID)
             {
                 // The playlist is stored as text, and the search state turns it back into a
                 // bitmask.
@@ -47,7 +47,7 @@ namespace Systems.Online.Epic.MatchMaking
             }
             else
             {
-                commonData.SatisfiedGameMode = shouldMatch;
+                commonData.SatisfiedGameMode = satisfiedGameMode;
             }
         }
 

@@ -26,7 +26,7 @@ namespace Systems.Online.Epic.MatchMaking
         private static readonly System.Random sRandom = new System.Random();
         #endregion
 
-        #region MyRegion
+        #region Constructor
         /// <summary>
         /// Constructor
         /// </summary>

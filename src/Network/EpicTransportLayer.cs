@@ -26,11 +26,11 @@ namespace Systems.Online.Epic.Network
         private P2PInterface mP2PInterface;
 
         // We need to remember subscription IDs in case we want to remove notifications later.
-        private ulong OnAddNotifyPeerConnectionRequest;
-        private ulong OnAddNotifyPeerConnectionClosed;
+        private ulong mPeerConnectionRequestNotificationId;
+        private ulong mPeerConnectionClosedNotificationId;
 
         // A queue of send packet commands (A command is a pair composed of a byte array and a send options).
-        private ConcurrentQueue<P2PSendPacketCommand> mSendPacketOptions;
+        private ConcurrentQueue<P2PSendPacketCommand> mSendPacketCommands;
 
         // Packet send options and commands pool for GC optmization
         private readonly DefaultObjectPool<SendPacketOptions> sSendMsgOptionPool;
@@ -68,9 +68,9 @@ namespace Systems.Online.Epic.Network
             mAuthenticationService = authenticationService;
             mAuthenticationService.mOnAuthenticationTaskFinish += OnAuthTaskFinish;
 
-            OnAddNotifyPeerConnectionRequest = 0;
-            OnAddNotifyPeerConnectionClosed = 0;
-            mSendPacketOptions = new ConcurrentQueue<P2PSendPacketCommand>();
+            mPeerConnectionRequestNotificationId = 0;
+            mPeerConnectionClosedNotificationId = 0;
+            mSendPacketCommands = new ConcurrentQueue<P2PSendPacketCommand>();
 
             sSendMsgOptionPool = new DefaultObjectPool<SendPacketOptions>(new DefaultPooledObjectPolicy<SendPacketOptions>());
             sP2PMsgCommandPool = new DefaultObjectPool<P2PSendPacketCommand>(new DefaultPooledObjectPolicy<P2PSendPacketCommand>());
@@ -96,8 +96,8 @@ namespace Systems.Online.Epic.Network
 
         public override void Shutdown()
         {
-            mP2PInterface.RemoveNotifyPeerConnectionRequest(OnAddNotifyPeerConnectionRequest);
-            mP2PInterface.RemoveNotifyPeerConnectionClosed(OnAddNotifyPeerConnectionClosed);
+            mP2PInterface.RemoveNotifyPeerConnectionRequest(mPeerConnectionRequestNotificationId);
+            mP2PInterface.RemoveNotifyPeerConnectionClosed(mPeerConnectionClosedNotificationId);
         }
 
         /// <summary>
@@ -187,7 +187,7 @@ namespace Systems.Online.Epic.Network
             command.mPeerId = peer;
             command.mPacketOption = option;
 
-            mSendPacketOptions.Enqueue(command);
+            mSendPacketCommands.Enqueue(command);
         }
 
         public override void Flush()
@@ -227,7 +227,7 @@ namespace Systems.Online.Epic.Network
             using (mNetworkProfiler.StartSample(3, "MessagePosting", true))
             {
                 P2PSendPacketCommand command = null;
-                while (mSendPacketOptions.TryDequeue(out command))
+                while (mSendPacketCommands.TryDequeue(out command))
                 {
                     command.Execute(mP2PInterface);
                     // Return to pool
@@ -358,27 +358,27 @@ namespace Systems.Online.Epic.Network
 
         private void InitAddNotifyPeerConnectionRequest()
         {
-            if (OnAddNotifyPeerConnectionRequest == 0 && mAuthenticationService.productUserId != null)
+            if (mPeerConnectionRequestNotificationId == 0 && mAuthenticationService.productUserId != null)
             {
-                AddNotifyPeerConnectionRequestOptions options1 = new AddNotifyPeerConnectionRequestOptions()
+                AddNotifyPeerConnectionRequestOptions options = new AddNotifyPeerConnectionRequestOptions()
                 {
                     LocalUserId = mAuthenticationService.productUserId,
                     SocketId = new SocketId() { SocketName = EOSSocketName }
                 };
 
-                OnAddNotifyPeerConnectionRequest = mP2PInterface.AddNotifyPeerConnectionRequest(options1, null, OnPeerConnectionRequest);
+                mPeerConnectionRequestNotificationId = mP2PInterface.AddNotifyPeerConnectionRequest(options, null, OnPeerConnectionRequest);
             }
         }
         private void InitAddNotifyPeerConnectionClosed()
         {
-            if (OnAddNotifyPeerConnectionClosed == 0 && mAuthenticationService.productUserId != null)
+            if (mPeerConnectionClosedNotificationId == 0 && mAuthenticationService.productUserId != null)
             {
-                AddNotifyPeerConnectionClosedOptions options2 = new AddNotifyPeerConnectionClosedOptions()
+                AddNotifyPeerConnectionClosedOptions options = new AddNotifyPeerConnectionClosedOptions()
                 {
                     LocalUserId = mAuthenticationService.productUserId,
                     SocketId = new SocketId() { SocketName = EOSSocketName }
                 };
-                OnAddNotifyPeerConnectionClosed = mP2PInterface.AddNotifyPeerConnectionClosed(options2, null, OnPeerConnectionClosed);
+                mPeerConnectionClosedNotificationId = mP2PInterface.AddNotifyPeerConnectionClosed(options, null, OnPeerConnectionClosed);
             }
         }
 

@@ -22,8 +22,8 @@ namespace Systems.Online.Epic.Profile
 
         AuthenticationService mAuthenticationService;
 
-        public EpicProfileService(EpicRunner proxy, AuthenticationService authenticationService)
-            : base(proxy, "profiles")
+        public EpicProfileService(EpicRunner runner, AuthenticationService authenticationService)
+            : base(runner, "profiles")
         {
             mAuthenticationService = authenticationService;
         }

@@ -82,8 +82,8 @@ namespace Systems.Online.Epic.Authentication.Tasks
                 };
 
                 // The client data object is never read back.
-                object by = new object();
-                mRunner.Platform.GetConnectInterface().Login(options, by, OnConnectLoginCallback);
+                object clientData = new object();
+                mRunner.Platform.GetConnectInterface().Login(options, clientData, OnConnectLoginCallback);
                 EpicState = eEpicState.PendingResult;
             }
             else

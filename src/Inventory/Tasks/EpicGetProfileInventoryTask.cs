@@ -22,10 +22,10 @@ namespace Systems.Online.Epic.Inventory.Tasks
             mRunner = runner;
             mProfileInventory = profileInventory;
             // The base class calls this handler on every state change.
-            mEpicStateHandler = OnSteamStateChanged;
+            mEpicStateHandler = OnEpicStateChanged;
         }
 
-        protected void OnSteamStateChanged(EpicTask<IProfileInventory> task, eEpicState oldState, eEpicState newState)
+        protected void OnEpicStateChanged(EpicTask<IProfileInventory> task, eEpicState oldState, eEpicState newState)
         {
             switch (newState)
             {

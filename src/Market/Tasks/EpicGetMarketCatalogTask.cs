@@ -23,10 +23,10 @@ namespace Systems.Online.Epic.Market.Tasks
             mRunner = runner;
             mAttributeDatabase = attributeDatabase;
             // The base class calls this handler on every state change.
-            mEpicStateHandler = OnSteamStateChanged;
+            mEpicStateHandler = OnEpicStateChanged;
         }
 
-        protected void OnSteamStateChanged(EpicTask<IMarketCatalog> task, eEpicState oldState, eEpicState newState)
+        protected void OnEpicStateChanged(EpicTask<IMarketCatalog> task, eEpicState oldState, eEpicState newState)
         {
             switch (newState)
             {

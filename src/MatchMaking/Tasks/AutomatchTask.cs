@@ -111,13 +111,13 @@ namespace Systems.Online.Epic.MatchMaking.Tasks
         /// Returns the first stat whose key equals the game mode's ranking stat, or -1 when there
         /// is none or the list is empty.
         /// </summary>
-        private int GetMMRForGameMode(Suid gameModeID, IEnumerable<KeyValuePair<Suid, int>> playerMMRStats)
+        private int GetMMRForGameMode(Suid rankingStatID, IEnumerable<KeyValuePair<Suid, int>> playerMMRStats)
         {
-            foreach (KeyValuePair<Suid, int> po in playerMMRStats)
+            foreach (KeyValuePair<Suid, int> stat in playerMMRStats)
             {
-                if (gameModeID == po.Key)
+                if (rankingStatID == stat.Key)
                 {
-                    return po.Value;
+                    return stat.Value;
                 }
             }
             //Default MMR to -1

@@ -15,7 +15,7 @@ namespace Systems.Online.Epic.MatchMaking.Tasks
     {
         private readonly IEnumerable<LobbyFilter> mFilters = null;
         private readonly int mResultCount = 0;
-        List<ILobbyBeacon> mLobbyDetails = null;
+        List<ILobbyBeacon> mLobbyBeacons = null;
 
         LobbySearch mLobbySearch = null;
 
@@ -24,7 +24,7 @@ namespace Systems.Online.Epic.MatchMaking.Tasks
         {
             mFilters = filters;
             mResultCount = resultCount;
-            mLobbyDetails = new List<ILobbyBeacon>();
+            mLobbyBeacons = new List<ILobbyBeacon>();
             // Replaced by the helper in Activate. This instance only keeps the field non-null
             // before that.
             mLobbySearch = new LobbySearch();
@@ -96,7 +96,7 @@ namespace Systems.Online.Epic.MatchMaking.Tasks
             if (callbackInfo.ResultCode == global::Epic.OnlineServices.Result.Success)
             {
                 // Rebuilt on every callback, so a repeated search never returns stale entries.
-                mLobbyDetails = new List<ILobbyBeacon>();
+                mLobbyBeacons = new List<ILobbyBeacon>();
                 uint numResults = MatchMakingHelper.GetSearchResultsCount(mLobbySearch);
                 for (uint i = 0; i < numResults; ++i)
                 {
@@ -111,11 +111,11 @@ namespace Systems.Online.Epic.MatchMaking.Tasks
                     {
                         EpicLobbyBeacon lobbyBeacon = new EpicLobbyBeacon(MatchMakingHelper, outInfo.LobbyId);
                         lobbyBeacon.UpdateLocalLobbyAttributes(outHandle, outInfo);
-                        mLobbyDetails.Add(lobbyBeacon);
+                        mLobbyBeacons.Add(lobbyBeacon);
                     }
                 }
 
-                Result = mLobbyDetails;
+                Result = mLobbyBeacons;
                 EpicState = eEpicState.ResultSuccess;
             }
             else
