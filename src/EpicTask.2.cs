@@ -136,7 +136,7 @@ namespace Systems.Online.Epic
             mTaskError = new EpicError
             {
                 ErrorCode = errorCode,
-                Message = string.Format("[EOS] Epic Error: {0}", errorCode, errorCode.ToString())
+                Message = string.Format("[EOS] Epic Error: {0}", errorCode)
             };
 
             EpicState = eEpicState.ResultError; // kick off the pipeline

@@ -76,7 +76,7 @@ namespace Systems.Online.Epic.Authentication
 
             if (mOnAuthenticationTaskFinish != null)
             {
-                mOnAuthenticationTaskFinish((Systems.Online.Epic.Authentication.AuthenticationService)this);
+                mOnAuthenticationTaskFinish(this);
             }
         }
     }

@@ -65,7 +65,7 @@ namespace Systems.Online.Epic.Inventory
             {
                 var numInventoryLines = 0;
                 // Each load replaces the dictionary with a new empty one.
-                mProfileItems = new Dictionary<string, IProfileItem>((int)numInventoryLines);
+                mProfileItems = new Dictionary<string, IProfileItem>(numInventoryLines);
                 return true;
             }
 

@@ -215,8 +215,7 @@ namespace Systems.Online.Epic.MatchMaking
 
                 if (info != null)
                 {
-                    ProductUserId id = info.LobbyOwnerUserId;
-                    this.HostPlayerID = MatchMakingHelper.GetNetworkPlayerIDFromProductUserId(id);
+                    this.HostPlayerID = MatchMakingHelper.GetNetworkPlayerIDFromProductUserId(info.LobbyOwnerUserId);
                 }
             }
 

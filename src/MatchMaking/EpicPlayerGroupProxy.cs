@@ -248,11 +248,9 @@ namespace Systems.Online.Epic.MatchMaking {
         }
         
         protected virtual void OnEpicLobbyDataRecieved(byte[] data, int dataSize, NetworkPlayerID peer) {
-            string strPeer = MatchMakingHelper.GetStringFromNetworkPlayerId(peer);
             Array.Copy(data, 0, mIncomingEpicBuffer, 0, dataSize);
             
-            var desPlayerId = peer;
-            if (!desPlayerId.IsLocalPlayer()) {
+            if (!peer.IsLocalPlayer()) {
                 int uncompressedSize = LZ4Codec.Decode(mIncomingEpicBuffer, 0, dataSize, mIncomingMessageBuffer, 0, kMaxMessageSize, false);
 
                 if (uncompressedSize > 0) {
@@ -263,7 +261,7 @@ namespace Systems.Online.Epic.MatchMaking {
 
                     if (message.TargetPlayerID.IsLocalPlayer() || !message.TargetPlayerID.IsValid()) {
                         message.ReadBody(mIncomingDataCachedReader);
-                        OnNetworkConnectionMessageReceive(desPlayerId, message.Message);
+                        OnNetworkConnectionMessageReceive(peer, message.Message);
                     }
                 }
             }

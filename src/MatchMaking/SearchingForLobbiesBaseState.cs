@@ -80,11 +80,9 @@ namespace Systems.Online.Epic.MatchMaking
             // Reset group state
             mAutomatchLobby.JoinState = LobbyJoinableState.LoungeOnly;
 
-            var commonData = CommonData;
-
             // The rules are cached on entry and stay fixed for the life of this state, so the
             // stage ranges below read one consistent set.
-            mMatchmakingRules = commonData.MatchMakingRules;
+            mMatchmakingRules = CommonData.MatchMakingRules;
 
             // Determine whether to run MMR expansion events
             DetermineMMRExpansion();
@@ -239,7 +237,6 @@ namespace Systems.Online.Epic.MatchMaking
                 if ((LobbyEvaluationInfo.IsLobbyValid(info, desiredState, mCurrentPlaylistBitmask, mAutomatchLobby, mAutomatchLobby.MaxTeamSize) != LobbyEvaluationInfo.EvaluationResult.Success))
                     continue;
 
-                var data = CommonData;
                 if (mAutomatchLobby.MatchType == MatchType.Ranked)
                 {
                     if (LobbyEvaluationInfo.GetMMRRatings(info, desiredState, mAutomatchLobby.TeamInfo[mAutomatchLobby.LocalTeamID], ref myTeamMMR, ref otherTeamMMR) == false)
@@ -360,7 +357,7 @@ namespace Systems.Online.Epic.MatchMaking
                 // happens.
                 return IsAggressiveStageSearching
                     ? float.MaxValue
-                    : ((MatchmakingStageAttributes)mMatchmakingRules.RankedMatchmakingStages[mAutomatchLobby.CurrentAutomatchStage]).TimeInStage;
+                    : mMatchmakingRules.RankedMatchmakingStages[mAutomatchLobby.CurrentAutomatchStage].TimeInStage;
             }
         }
 

@@ -40,11 +40,9 @@ namespace Systems.Online.Epic.MatchMaking
         {
             base.OnEnter();
 
-            var commonData = CommonData;
-
             // A positive override replaces the team size from the game mode; zero or less keeps
             // the mode's value.
-            mAutomatchLobby.MaxTeamSize = sMaxAutomatchTeamSizeOverride.Value > 0 ? sMaxAutomatchTeamSizeOverride.Value : commonData.SatisfiedGameMode.TeamSize;
+            mAutomatchLobby.MaxTeamSize = sMaxAutomatchTeamSizeOverride.Value > 0 ? sMaxAutomatchTeamSizeOverride.Value : CommonData.SatisfiedGameMode.TeamSize;
             // Search slots cover every team at the maximum size, for example two teams of 4 give 8
             // slots.
             mAutomatchLobby.SetMaxSearchSlots(mAutomatchLobby.MaxTeamSize * mAutomatchLobby.TeamCount);

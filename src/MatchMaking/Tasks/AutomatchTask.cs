@@ -121,7 +121,7 @@ namespace Systems.Online.Epic.MatchMaking.Tasks
                 }
             }
             //Default MMR to -1
-            return -1; ;
+            return -1;
         }
 
         protected override void OnEpicStateChanged(EpicTask<ILobbySession> task, eEpicState oldState, eEpicState newState)

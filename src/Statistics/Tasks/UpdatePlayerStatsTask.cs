@@ -58,7 +58,7 @@ namespace Systems.Online.Epic.Statistics.Tasks
                     statEntry = new IngestData
                     {
                         StatName = epicStatName,
-                        IngestAmount = ((IIntegerStatistic)stat).Value + curVal
+                        IngestAmount = intStat.Value + curVal
                     };
                     mIngestStatsDict.Add(epicStatName, statEntry);
                 }
