@@ -584,7 +584,7 @@ namespace Systems.Online.Epic.MatchMaking
             // "False" from bool.ToString, and only by the host.
             if (IsHost)
             {
-                MatchMakingHelper.SetLobbyAttribute(lobbyId, "__sys__joinable", joinable.ToString());
+                MatchMakingHelper.SetLobbyAttribute(lobbyId, EpicLobbyBeacon.kLobbyJoinable, joinable.ToString());
             } 
         }
 

@@ -80,8 +80,8 @@ namespace Systems.Online.Epic.MatchMaking {
 
         public bool Initialize(string lobbyId, ProductUserId hostID, int maxMembers, INetworkService netService, EpicOnlineMatchMakingHelper matchmakingHelper) {
             JoinedPlayers = new List<NetworkPlayerID>();
-            mOutgoingEpicBuffer = new byte[4096];
-            mIncomingEpicBuffer = new byte[4096];
+            mOutgoingEpicBuffer = new byte[EpicMessageWrapper.kMaxEpicMessageSize];
+            mIncomingEpicBuffer = new byte[EpicMessageWrapper.kMaxEpicMessageSize];
             mOutgoingMessageBuffer = new byte[kMaxMessageSize];
             mIncomingMessageBuffer = new byte[kMaxMessageSize];
             mOutgoingDataCachedWriter = new BinaryStreamWriter(new MemoryStream(mOutgoingMessageBuffer, 0, kMaxMessageSize), false);
@@ -213,7 +213,7 @@ namespace Systems.Online.Epic.MatchMaking {
             var message = new EpicMessageWrapper(mNetworkService.NetworkMessageFactory, targetPlayer, msg);
             
             message.Write(mOutgoingDataCachedWriter);
-            int encodedDataLength = LZ4Codec.Encode(mOutgoingMessageBuffer, 0, mOutgoingDataCachedWriter.DataLength, mOutgoingEpicBuffer, 0, 4096);
+            int encodedDataLength = LZ4Codec.Encode(mOutgoingMessageBuffer, 0, mOutgoingDataCachedWriter.DataLength, mOutgoingEpicBuffer, 0, EpicMessageWrapper.kMaxEpicMessageSize);
             // A message that does not compress into 4096 bytes is not sent: the transport puts each
             // message back together in a 4096-byte buffer.
             if (encodedDataLength <= 0) {

@@ -135,7 +135,7 @@ namespace Systems.Online.Epic.MatchMaking
             }
 
             // Only return lobbies of the matching type
-            mAutomatchLobby.MatchMakingHelper.SetSearchStrParameter(mLobbySearch, "__sys__matchtype", $"{(int)mAutomatchLobby.MatchType}", ComparisonOp.Equal);
+            mAutomatchLobby.MatchMakingHelper.SetSearchStrParameter(mLobbySearch, EpicLobbyBeacon.kMatchTypeKey, $"{(int)mAutomatchLobby.MatchType}", ComparisonOp.Equal);
 
             // The results arrive later through OnLobbyList, which reads them from the same
             // mLobbySearch handle.
