@@ -10,8 +10,6 @@ using Real = Carbon.Core.Numerics.Q64.Real;
 
 namespace Systems.Online.Epic.MatchMaking
 {
-    using MatchMaking;
-
     /// <summary>
     /// Abstract State for Automatch where the party is STILL looking for lobbies
     /// </summary>

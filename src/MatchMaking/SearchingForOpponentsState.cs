@@ -3,8 +3,6 @@ using Systems.Online.MatchMaking;
 
 namespace Systems.Online.Epic.MatchMaking
 {
-    using MatchMaking;
-    
     /// <summary>
     /// State where a player searches for opponents for matchmaking
     /// </summary>

@@ -4,8 +4,6 @@ using Carbon.Online.MatchMaking;
 
 namespace Systems.Online.Epic.MatchMaking
 {
-    using MatchMaking;
-
     /// <summary>
     /// State where the party waits for allies before searching again
     /// </summary>

@@ -2,8 +2,6 @@ using Carbon.Online.MatchMaking;
 
 namespace Systems.Online.Epic.MatchMaking
 {
-    using MatchMaking;
-
     /// <summary>
     /// Wherew the party is waiting for the server to create a lobby for them
     /// </summary>

@@ -3,8 +3,6 @@ using System;
 
 namespace Systems.Online.Epic.MatchMaking
 {
-    using MatchMaking;
-
     /// <summary>
     /// Abstract state where the party waits a random time before searching again
     /// </summary>

@@ -5,8 +5,6 @@ using Carbon.Online.MatchMaking;
 namespace Systems.Online.Epic.MatchMaking
 {
     #region Classes
-    using MatchMaking;
-
     /// <summary>
     /// State where the player already has/fulfilled teammate requirements and is now waiting for the team to fill
     /// </summary>

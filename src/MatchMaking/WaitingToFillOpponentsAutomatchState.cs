@@ -2,8 +2,6 @@ using Carbon.Online.MatchMaking;
 
 namespace Systems.Online.Epic.MatchMaking
 {
-    using MatchMaking;
-
     /// <summary>
     /// State where the party waits for the opposing team to fill
     /// </summary>
